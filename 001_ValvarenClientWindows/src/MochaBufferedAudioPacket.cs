@@ -1,0 +1,6 @@
+namespace Valvaren.Client.Windows;
+
+/// <summary>
+/// Record equality compares Payload by reference, so equal bytes needn't match.
+/// </summary>
+internal sealed record MochaBufferedAudioPacket(byte[] Payload, int MissingPacketCount);
