@@ -11,3 +11,18 @@ internal sealed record LegacyVideoDevice(int Id, string Name)
     /// </summary>
     public override string ToString() => Name;
 }
+
+internal sealed record LegacyAudioInputDevice(int Id, string Name)
+{
+    public override string ToString() => Name;
+}
+
+internal sealed record LegacyAudioOutputDevice(int Id, string Name)
+{
+    public override string ToString() => Name;
+}
+
+/// <summary>
+/// BGRA32 pixels, top row first, Stride bytes per row.
+/// </summary>
+internal sealed record MochaRawVideoFrame(int Width, int Height, int Stride, byte[] Pixels);

@@ -44,11 +44,15 @@ internal static class MochaClientAssetCatalog
     public static ImageSource? TryGetPassportSilhouetteImage()
         => TryLoadBitmapImage("MochaPassportSilhouette.png");
 
-    public static ImageSource? TryGetStatusImage(string statusCode, bool connected = true, bool signingOut = false, bool blocked = false)
+    /// <summary>
+    /// On a dark background the light variant under StatusDark is tried first.
+    /// </summary>
+    public static ImageSource? TryGetStatusImage(string statusCode, bool connected = true, bool signingOut = false, bool blocked = false, bool isDarkTheme = false)
     {
         var fileName = GetStatusAssetFileName(statusCode, connected, signingOut, blocked);
         // High-resolution status icons are preferred over the standard set.
-        return TryLoadBitmapImage(Path.Combine("StatusHighRes", fileName)) ??
+        return (isDarkTheme ? TryLoadBitmapImage(Path.Combine("StatusDark", fileName)) : null) ??
+               TryLoadBitmapImage(Path.Combine("StatusHighRes", fileName)) ??
                TryLoadBitmapImage(Path.Combine("Status", fileName));
     }
 

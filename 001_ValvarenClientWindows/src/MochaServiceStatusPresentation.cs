@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace Valvaren.Client.Windows;
 
 internal static class MochaServiceStatusPresentation
@@ -50,3 +52,5 @@ internal static class MochaServiceStatusPresentation
         return Path.Combine(baseDirectory, "Assets", "ServiceStatus", fileName);
     }
 }
+
+internal sealed record MochaServiceStatusOption(string Key, string Label);

@@ -199,3 +199,5 @@ internal static class MochaSocialHandleCatalog
             : providerKey.Trim().Replace(" ", string.Empty).ToLowerInvariant();
     }
 }
+
+internal sealed record MochaSocialProviderDefinition(string ProviderKey, string DisplayName, string InputLabel);

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Valvaren.Client.Windows;
+
+public partial class App : Application
+{
+}
