@@ -74,8 +74,8 @@ internal sealed class MochaAudioJitterBuffer
 
             if (!_primed)
             {
-                // Wait for a second frame before releasing anything, so a
-                // slightly late first frame can still be put in order.
+                // Wait for a second frame before releasing anything; the start stays the first
+                // frame seen, as fixed above.
                 if (_frames.Count < 2)
                 {
                     return Array.Empty<MochaBufferedAudioPacket>();
