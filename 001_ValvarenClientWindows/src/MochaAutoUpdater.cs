@@ -64,14 +64,13 @@ internal sealed class MochaAutoUpdater
         IProgress<UpdatePreparationProgress>? progress = null,
         CancellationToken cancellationToken = default)
     {
-        ClearDeferredUpdate(applicationDirectory);
-
         if (string.IsNullOrWhiteSpace(manifest.PackageUrl))
         {
             throw new InvalidOperationException("Update manifest did not include a package URL.");
         }
 
         applicationDirectory = ResolveApplicationDirectory(applicationDirectory);
+        ClearDeferredUpdate(applicationDirectory);
         executablePath = ResolveCurrentExecutablePath(applicationDirectory, executablePath);
 
         progress?.Report(new UpdatePreparationProgress("Downloading update package...", true, null));
@@ -328,8 +327,7 @@ internal sealed class MochaAutoUpdater
                 (envelopeResponse.Success ||
                  !string.IsNullOrWhiteSpace(envelopeResponse.Error) ||
                  !string.IsNullOrWhiteSpace(envelopeResponse.PackageUrl) ||
-                 !string.IsNullOrWhiteSpace(envelopeResponse.PackageFileName) ||
-                 !string.IsNullOrWhiteSpace(envelopeResponse.Version)))
+                 !string.IsNullOrWhiteSpace(envelopeResponse.PackageFileName)))
             {
                 return envelopeResponse;
             }
@@ -816,7 +814,7 @@ internal sealed class MochaAutoUpdater
 
             var normalizedProtectedRoot = Path.GetFullPath(protectedRoot)
                 .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            if (normalizedApplicationDirectory.StartsWith(normalizedProtectedRoot, StringComparison.OrdinalIgnoreCase))
+            if ((normalizedApplicationDirectory + Path.DirectorySeparatorChar).StartsWith(normalizedProtectedRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }

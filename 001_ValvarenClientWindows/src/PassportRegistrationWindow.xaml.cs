@@ -12,13 +12,14 @@ public partial class PassportRegistrationWindow : Window
     /// TrimEnd keeps a trailing slash on the base address from producing a double slash before the
     /// path.
     /// </summary>
-    private static readonly Uri PassportRegistrationEndpoint = new("https://passport.example".TrimEnd('/') + "/api/messenger/register");
+    private Uri PassportRegistrationEndpoint { get; }
 
     private readonly System.Security.Cryptography.X509Certificates.X509Certificate2 _mochaRootCa;
 
-    public PassportRegistrationWindow()
+    public PassportRegistrationWindow(string passportBaseUrl)
     {
         InitializeComponent();
+        PassportRegistrationEndpoint = new(passportBaseUrl.TrimEnd('/') + "/api/messenger/register");
         PassportLogoImage.Source = MochaClientAssetCatalog.TryGetPassportLogoImage()
             ?? MochaClientAssetCatalog.TryGetPassportSilhouetteImage();
         // The root certificate is loaded once per window and handed to every request client it

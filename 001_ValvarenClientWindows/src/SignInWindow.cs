@@ -8,8 +8,9 @@ using System.Windows.Controls.Primitives;
 namespace Valvaren.Client.Windows;
 
 public partial class SignInWindow : Window {
-    public SignInWindow(IEnumerable<string> knownUsernames = null, bool signInAutomatically = false, string preselectedUsername = null) {
+    public SignInWindow(IEnumerable<string> knownUsernames = null, bool signInAutomatically = false, string preselectedUsername = null, string passportBaseUrl = "https://passport.example") {
         InitializeComponent();
+        _passportBaseUrl = passportBaseUrl;
         PassportLogoImage.Source = MochaClientAssetCatalog.TryGetPassportLogoImage() ?? MochaClientAssetCatalog.TryGetPassportSilhouetteImage();
         // Blank names are dropped and names are trimmed. Duplicates that differ only by case
         // collapse to the first one seen. A null list leaves the drop-down empty.
@@ -26,6 +27,8 @@ public partial class SignInWindow : Window {
         // The password always starts empty, so OK starts disabled even with a preselected name.
         RefreshOkState();
     }
+
+    private readonly string _passportBaseUrl;
 
     /// <summary>
     /// The name is trimmed, but the password is returned exactly as typed.
@@ -49,7 +52,7 @@ public partial class SignInWindow : Window {
     }
 
     private void SignUpButton_Click(object sender, RoutedEventArgs e) {
-        PassportRegistrationWindow registrationWindow = new() { Owner = this };
+        PassportRegistrationWindow registrationWindow = new(_passportBaseUrl) { Owner = this };
         if (registrationWindow.ShowDialog() != true) {
             return;
         }
