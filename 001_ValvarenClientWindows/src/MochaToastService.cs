@@ -145,7 +145,7 @@ internal static class MochaToastService
     {
         return kind switch
         {
-            MochaToastKind.Offline => MochaClientAssetCatalog.TryGetStatusImage("FLN"),
+            MochaToastKind.Offline => MochaClientAssetCatalog.TryGetStatusImage("FLN", connected: false),
             MochaToastKind.Alert => MochaClientAssetCatalog.TryGetPassportLogoImage() ?? MochaClientAssetCatalog.TryGetStatusImage("NLN", isDarkTheme: true),
             _ => MochaClientAssetCatalog.TryGetStatusImage("NLN", isDarkTheme: true)
         };
