@@ -43,15 +43,15 @@ internal static class MochaLegacyMediaDevices
             }
         }
 
-        // Order matters: friendly names are applied before the probe and generic labels last, so a
-        // device only gets "Camera N" when no source gave it a better name, and N counts positions
-        // after filtering.
+        // Order matters: friendly names are applied first, so a device only gets "Camera N" when
+        // no source gave it a better name, and generic labels come before the probe, so N counts
+        // driver positions and names the same device with or without probing.
         ApplyFriendlyVideoNames(values);
+        ApplyGenericVideoFallbackLabels(values);
         if (probeAvailability)
         {
             FilterUnavailableVideoDevices(values);
         }
-        ApplyGenericVideoFallbackLabels(values);
         return values;
     }
 
@@ -409,8 +409,8 @@ internal static class MochaLegacyMediaDevices
         }
         else
         {
-            // No class GUID means every present device class is enumerated.
-            deviceInfoSet = NativeMethods.SetupDiGetClassDevsAll(IntPtr.Zero, null, IntPtr.Zero, NativeMethods.DIGCF_PRESENT);
+            // No class GUID with DIGCF_ALLCLASSES enumerates every present device class.
+            deviceInfoSet = NativeMethods.SetupDiGetClassDevsAll(IntPtr.Zero, null, IntPtr.Zero, NativeMethods.DIGCF_PRESENT | NativeMethods.DIGCF_ALLCLASSES);
         }
 
         if (deviceInfoSet == NativeMethods.INVALID_HANDLE_VALUE)
@@ -511,7 +511,8 @@ internal static class MochaLegacyMediaDevices
 
     private static string ReadPropertyBagString(IPropertyBag propertyBag, string propertyName)
     {
-        propertyBag.Read(propertyName, out var value, IntPtr.Zero);
+        // Read reports failure only by its HRESULT; throwing here lets the caller fall back.
+        System.Runtime.InteropServices.Marshal.ThrowExceptionForHR(propertyBag.Read(propertyName, out var value, IntPtr.Zero));
         return value?.ToString()?.Trim() ?? string.Empty;
     }
 }
