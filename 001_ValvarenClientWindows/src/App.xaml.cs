@@ -6,11 +6,6 @@ namespace Valvaren.Client.Windows;
 
 public partial class App : Application
 {
-    /// <summary>
-    /// The Passport base address of this run; windows created without it (registration) read it here.
-    /// </summary>
-    internal static string PassportBaseUrl { get; private set; } = MochaStartupArguments.DefaultPassportBaseUrl;
-
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
@@ -26,7 +21,6 @@ public partial class App : Application
             return;
         }
 
-        PassportBaseUrl = arguments.PassportBaseUrl;
         var options = MochaClientOptionsStore.Load();
         if (options.UseRenderSafeUiMode)
         {

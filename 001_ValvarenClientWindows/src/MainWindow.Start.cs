@@ -78,7 +78,7 @@ public partial class MainWindow : Window
         }
         else if (credentials is null)
         {
-            var dialog = new SignInWindow(_options.RecentSignInAddresses, remember, _options.RecentSignInAddresses.FirstOrDefault() ?? string.Empty) { Owner = this };
+            var dialog = new SignInWindow(_options.RecentSignInAddresses, remember, _options.RecentSignInAddresses.FirstOrDefault() ?? string.Empty, _startup.PassportBaseUrl) { Owner = this };
             if (dialog.ShowDialog() != true)
             {
                 return;
