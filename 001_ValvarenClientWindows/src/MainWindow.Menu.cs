@@ -281,7 +281,7 @@ public partial class MainWindow
     /// </summary>
     private async Task<bool> CheckForUpdatesAsync(bool atStart)
     {
-        var updater = new MochaAutoUpdater(new MochaHttpsJsonClient(_mochaRootCa, null));
+        var updater = new MochaAutoUpdater(new MochaHttpsJsonClient(_mochaRootCa, null, CreateProxy()));
         var applicationDirectory = AppContext.BaseDirectory;
         UpdateManifestResponse? manifest = null;
         try

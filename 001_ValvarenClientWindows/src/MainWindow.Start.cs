@@ -150,6 +150,7 @@ public partial class MainWindow : Window
         finally
         {
             _isSigningIn = false;
+            SignInButton.IsEnabled = SignInMenuItem.IsEnabled = !IsSignedIn;
         }
     }
 
