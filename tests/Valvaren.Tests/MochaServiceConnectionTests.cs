@@ -1,0 +1,186 @@
+using System.Net.Http.Json;
+using System.Text;
+using Valvaren.Client.Windows;
+using Valvaren.Protocol;
+using Valvaren.StandIn;
+
+namespace Valvaren.Tests;
+
+public sealed class MochaServiceConnectionTests : IAsyncLifetime
+{
+    private readonly MochaServiceStandIn _standIn = new(new MochaServiceStandInOptions());
+    private readonly List<MochaServiceConnection> _connections = [];
+
+    public Task InitializeAsync() => _standIn.StartAsync();
+
+    public async Task DisposeAsync()
+    {
+        _connections.ForEach(connection => connection.Close());
+        await _standIn.StopAsync();
+    }
+
+    [Fact]
+    public async Task ProtocolIO_reads_line_and_payload_commands_split_across_reads()
+    {
+        var written = new MemoryStream();
+        await ProtocolIO.WriteCommandAsync(written, new Command("CHG", 3, ["BSY"], null));
+        await ProtocolIO.WriteCommandAsync(written, new Command("MSG", 0, ["u1"], Encoding.UTF8.GetBytes("{\"kind\":\"typing\"}\r\n")));
+        await ProtocolIO.WriteCommandAsync(written, new Command("AUD", 7, [], [1, 2, 3]));
+        Assert.StartsWith("CHG 3 BSY\r\nMSG 0 u1 19\r\n{", Encoding.UTF8.GetString(written.ToArray()));
+
+        var reader = new DribbleStream(written.ToArray()[..^1]);
+        var line = await ProtocolIO.ReadCommandAsync(reader);
+        var message = await ProtocolIO.ReadCommandAsync(reader);
+        Assert.Equal("CHG 3 BSY", line!.ToString());
+        Assert.Null(line.Payload);
+        Assert.Equal("MSG 0 u1", message!.ToString());
+        Assert.Equal("{\"kind\":\"typing\"}\r\n", Encoding.UTF8.GetString(message.Payload!));
+        // The last payload lost a byte: the reader must not return it short.
+        await Assert.ThrowsAsync<EndOfStreamException>(() => ProtocolIO.ReadCommandAsync(reader));
+        Assert.Null(await ProtocolIO.ReadCommandAsync(new MemoryStream()));
+    }
+
+    [Fact]
+    public async Task Contacts_see_presence_and_share_a_conversation()
+    {
+        var (ann, annClaims) = await SignInAsync("ann@example.test", "Ann A");
+        var (bob, bobClaims) = await SignInAsync("bob@example.test", "Bob B");
+        Assert.Equal(("ann@example.test", "Ann A"), (annClaims.Username, annClaims.DisplayName));
+
+        var addedMe = Expect<ContactListEntry>(handler => bob.ContactAddedMe += handler);
+        var contact = await ann.AddContactAsync("BOB@example.test");
+        Assert.Equal((bobClaims.UserId, "Bob B", "FLN"), (contact.UserId, contact.DisplayName, contact.Status));
+        Assert.Equal(annClaims.UserId, (await addedMe).UserId);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => ann.AddContactAsync("nobody@example.test"));
+
+        var presence = Expect<(string, string)>(handler => ann.PresenceChanged += (id, status) => handler((id, status)));
+        await bob.SetPresenceAsync("BSY");
+        Assert.Equal((bobClaims.UserId, "BSY"), await presence);
+
+        var invited = Expect<MochaConversationInvitation>(handler => bob.ConversationInvited += handler);
+        var annSb = Track(await ann.OpenConversationAsync(bobClaims.UserId));
+        var invitation = await invited;
+        Assert.Equal((annClaims.UserId, "Ann A"), (invitation.FromUserId, invitation.FromDisplayName));
+
+        var joined = Expect<(string, string)>(handler => annSb.ParticipantJoined += (id, _, name) => handler((id, name)));
+        var bobSb = Track(await bob.JoinConversationAsync(invitation));
+        Assert.Equal((bobClaims.UserId, "Bob B"), await joined);
+        var alreadyThere = Expect<string>(handler => bobSb.ParticipantJoined += (id, _, _) => handler(id));
+        Assert.Equal(annClaims.UserId, await alreadyThere);
+        // A ticket is good for one join.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => bob.JoinConversationAsync(invitation));
+
+        var received = Expect<(string, string)>(handler => bobSb.ConversationPayloadReceived += (id, json) => handler((id, json)));
+        await annSb.SendConversationPayloadAsync("{\"kind\":\"message\",\"text\":\"hi there\"}");
+        Assert.Equal((annClaims.UserId, "{\"kind\":\"message\",\"text\":\"hi there\"}"), await received);
+
+        var left = Expect<string>(handler => annSb.ParticipantLeft += handler);
+        bobSb.Close();
+        Assert.Equal(bobClaims.UserId, await left);
+
+        var offline = Expect<(string, string)>(handler => ann.PresenceChanged += (id, status) => handler((id, status)));
+        var disconnected = Expect<object?>(handler => ann.Disconnected += (sender, _) => handler(sender));
+        bob.Close();
+        Assert.Equal((bobClaims.UserId, "FLN"), await offline);
+        await _standIn.StopAsync();
+        Assert.Same(ann, await disconnected);
+    }
+
+    [Fact]
+    public async Task Media_companions_authenticate_and_relay_audio()
+    {
+        var (annSb, bobSb) = await StartConversationAsync();
+        Assert.True(annSb.TryGetStoredSessionAuthentication(out _, out var challenge, out _));
+        Assert.Equal(annSb.UserId, challenge);
+
+        var annAudio = Track(annSb.CreateCompanionConnection());
+        var bobAudio = Track(bobSb.CreateCompanionConnection());
+        var bobVideo = Track(bobSb.CreateCompanionConnection());
+        foreach (var (companion, channel) in new[] { (annAudio, "audio"), (bobAudio, "audio"), (bobVideo, "video") })
+        {
+            await companion.ConnectAsync(annSb.ConnectedHost!, annSb.ConnectedPort);
+            Assert.True(await companion.AuthenticateMediaAsync(channel));
+        }
+
+        bobVideo.PayloadReceived += (_, _) => Assert.Fail("Audio reached the video channel.");
+        var audio = Expect<(string, byte[])>(handler => bobAudio.PayloadReceived += (cmd, bytes) => handler((cmd, bytes)));
+        var send = annAudio.SendPayloadAsync("AUD", [9, 8, 7]);
+        // Held until the caller flushes after authentication.
+        await Task.Delay(100);
+        Assert.Equal(1, annAudio.PendingWriteCount);
+        annAudio.FlushPending();
+        await send;
+        var (cmd, bytes) = await audio;
+        Assert.Equal(("AUD", "090807"), (cmd, Convert.ToHexString(bytes)));
+        Assert.Equal(0, annAudio.PendingWriteCount);
+
+        // Once every participant has left, the session and its media tickets are gone.
+        annSb.Close();
+        bobSb.Close();
+        await Task.Delay(200);
+        var late = Track(annSb.CreateCompanionConnection());
+        await late.ConnectAsync(annSb.ConnectedHost!, annSb.ConnectedPort);
+        Assert.False(await late.AuthenticateMediaAsync("audio"));
+    }
+
+    [Fact]
+    public async Task A_bad_session_token_is_refused()
+    {
+        var connection = Track(new MochaServiceConnection());
+        await connection.ConnectAsync("localhost", _standIn.Port);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => connection.SignInAsync("not-a-token"));
+        Assert.Null(connection.UserId);
+    }
+
+    internal async Task<(MochaServiceConnection AnnSb, MochaServiceConnection BobSb)> StartConversationAsync()
+    {
+        var (ann, _) = await SignInAsync("ann@example.test", "Ann A");
+        var (bob, bobClaims) = await SignInAsync("bob@example.test", "Bob B");
+        var invited = Expect<MochaConversationInvitation>(handler => bob.ConversationInvited += handler);
+        var annSb = Track(await ann.OpenConversationAsync(bobClaims.UserId));
+        return (annSb, Track(await bob.JoinConversationAsync(await invited)));
+    }
+
+    /// <summary>
+    /// Registers and signs in through Passport over HTTPS, trusting the embedded root as the client
+    /// does, then signs in on a notification connection.
+    /// </summary>
+    private async Task<(MochaServiceConnection, PassportSessionClaims)> SignInAsync(string username, string displayName)
+    {
+        var root = MochaClientCertificates.LoadEmbeddedRootCertificate();
+        using var handler = new HttpClientHandler
+        {
+            ServerCertificateCustomValidationCallback = (_, certificate, chain, errors)
+                => MochaCertificateValidation.Validate("localhost", root, certificate, chain, errors)
+        };
+        using var http = new HttpClient(handler) { BaseAddress = new Uri($"https://localhost:{_standIn.PassportPort}") };
+        (await http.PostAsJsonAsync("/api/messenger/register", new { username, password = "secret1", displayName })).EnsureSuccessStatusCode();
+        var login = await (await http.PostAsJsonAsync("/api/messenger/login", new { username, password = "secret1" }))
+            .Content.ReadFromJsonAsync<PassportMessengerLoginResponse>();
+
+        var connection = Track(new MochaServiceConnection());
+        await connection.ConnectAsync("localhost", _standIn.Port);
+        var claims = await connection.SignInAsync(login!.SessionToken);
+        Assert.Equal(login.UserId, claims.UserId);
+        return (connection, claims);
+    }
+
+    private MochaServiceConnection Track(MochaServiceConnection connection)
+    {
+        _connections.Add(connection);
+        return connection;
+    }
+
+    internal static Task<T> Expect<T>(Action<Action<T>> subscribe)
+    {
+        var seen = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        subscribe(value => seen.TrySetResult(value));
+        return seen.Task.WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
+    private sealed class DribbleStream(byte[] bytes) : MemoryStream(bytes)
+    {
+        public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
+            => base.ReadAsync(buffer[..Math.Min(buffer.Length, 2)], cancellationToken);
+    }
+}
