@@ -124,6 +124,60 @@ public sealed class MochaServiceConnectionTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Udp_relay_carries_whole_payloads_and_key_frame_requests()
+    {
+        var (annSb, bobSb) = await StartConversationAsync();
+        var annVideo = new MochaUdpMediaRelayConnection();
+        var bobVideo = new MochaUdpMediaRelayConnection();
+        try
+        {
+            foreach (var (relay, sb) in new[] { (annVideo, annSb), (bobVideo, bobSb) })
+            {
+                Assert.True(sb.TryGetStoredSessionAuthentication(out var sessionId, out var challenge, out var proof));
+                await relay.ConnectAndAuthenticateAsync(sb.ConnectedHost!, sb.ConnectedPort, sessionId, challenge, proof, "video");
+            }
+
+            var packets = new List<MochaUdpReceivedMediaPacket>();
+            var secondPacket = Expect<MochaUdpReceivedMediaPacket>(handler => bobVideo.MediaPacketReceived += packet =>
+            {
+                packets.Add(packet);
+                if (packets.Count == 2)
+                {
+                    handler(packet);
+                }
+            });
+            var frame = Enumerable.Range(0, 2500).Select(value => (byte)value).ToArray();
+            _ = annVideo.SendPayloadAsync("VID", [1]);
+            var send = annVideo.SendPayloadAsync("VID", frame, default, isKeyFrame: true);
+            Assert.Equal(2, annVideo.PendingWriteCount);
+            annVideo.FlushPending();
+            await send;
+            var packet = await secondPacket;
+            Assert.Equal(("VID", annSb.UserId, 2, true), (packet.Cmd, packet.SenderUserId, packet.SequenceNumber, packet.IsKeyFrame));
+            Assert.Equal(frame, packet.Payload);
+            Assert.Equal((1, false), (packets[0].SequenceNumber, packets[0].IsKeyFrame));
+            Assert.InRange(packet.PresentationTimestampMs, packets[0].PresentationTimestampMs, 60_000);
+
+            var keyFrameRequested = Expect<bool>(handler => annVideo.VideoKeyFrameRequested += () => handler(true));
+            bobVideo.FlushPending();
+            await bobVideo.RequestVideoKeyFrameAsync();
+            Assert.True(await keyFrameRequested);
+
+            Assert.True(annSb.TryGetStoredSessionAuthentication(out var annSession, out var annUser, out _));
+            var refused = new MochaUdpMediaRelayConnection();
+            var error = await Assert.ThrowsAsync<InvalidOperationException>(
+                () => refused.ConnectAndAuthenticateAsync(annSb.ConnectedHost!, annSb.ConnectedPort, annSession, annUser, "forged-ticket", "video"));
+            Assert.Contains("refused", error.Message);
+            refused.Close();
+        }
+        finally
+        {
+            annVideo.Close();
+            bobVideo.Close();
+        }
+    }
+
+    [Fact]
     public async Task A_bad_session_token_is_refused()
     {
         var connection = Track(new MochaServiceConnection());

@@ -1,0 +1,170 @@
+using System.Diagnostics;
+using System.Net.Sockets;
+using Valvaren.Protocol;
+
+namespace Valvaren.Client.Windows;
+
+/// <summary>
+/// One media channel ("audio" or "video") of a conversation over the UDP media relay
+/// (<see cref="MochaUdpMediaProtocol"/>). Events fire on the receive thread.
+/// </summary>
+internal sealed class MochaUdpMediaRelayConnection
+{
+    private readonly MochaPendingWriteQueue _writes = new();
+    private readonly Stopwatch _clock = Stopwatch.StartNew();
+    private readonly Dictionary<(string? Sender, string Cmd, int Sequence), byte[]?[]> _partialPackets = [];
+    private UdpClient? _udp;
+    private int _lastSequenceNumber;
+    private volatile bool _closed;
+
+    public int PendingWriteCount => _writes.Count;
+
+    public event Action<MochaUdpReceivedMediaPacket>? MediaPacketReceived;
+
+    public event Action? VideoKeyFrameRequested;
+
+    public event EventHandler? Disconnected;
+
+    /// <summary>
+    /// Takes what <see cref="MochaServiceConnection.TryGetStoredSessionAuthentication"/> gives: the
+    /// challenge is the user id and the proof the media ticket. Throws when the relay refuses or
+    /// does not answer. Payloads sent from here on wait for <see cref="FlushPending"/>.
+    /// </summary>
+    public async Task ConnectAndAuthenticateAsync(string host, int port, string sessionId, string challenge, string proof, string mediaChannel)
+    {
+        _writes.Hold();
+        _udp = new UdpClient();
+        _udp.Connect(host, port);
+        var request = MochaUdpMediaProtocol.CreateAuthRequest(challenge, sessionId, proof, mediaChannel);
+        // A datagram may be lost, so the request is sent again each second a few times.
+        for (var attempt = 0; attempt < 5; attempt++)
+        {
+            await _udp.SendAsync(request);
+            using var wait = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+            try
+            {
+                while (true)
+                {
+                    var received = await _udp.ReceiveAsync(wait.Token);
+                    if (MochaUdpMediaProtocol.TryParseAuthResponse(received.Buffer, out var response))
+                    {
+                        if (!response!.Accepted)
+                        {
+                            throw new InvalidOperationException($"The media relay refused the {mediaChannel} connection ({response.Error}).");
+                        }
+
+                        _ = Task.Run(ReceiveLoopAsync);
+                        return;
+                    }
+                }
+            }
+            catch (OperationCanceledException)
+            {
+            }
+        }
+
+        throw new TimeoutException("The media relay did not answer.");
+    }
+
+    public void FlushPending() => _writes.Release();
+
+    /// <summary>
+    /// The sequence number counts whole payloads, one per audio frame, since the audio jitter
+    /// buffer reads a gap as lost frames; each payload goes out in fragments of at most
+    /// <see cref="MochaUdpMediaProtocol.RecommendedMediaFragmentPayloadBytes"/>.
+    /// </summary>
+    public Task SendPayloadAsync(string cmd, byte[] payload, CancellationToken ct = default, bool isKeyFrame = false)
+    {
+        var sequenceNumber = Interlocked.Increment(ref _lastSequenceNumber);
+        var timestampMs = (int)_clock.ElapsedMilliseconds;
+        const int fragmentBytes = MochaUdpMediaProtocol.RecommendedMediaFragmentPayloadBytes;
+        var fragmentCount = Math.Max(1, (payload.Length + fragmentBytes - 1) / fragmentBytes);
+        return _writes.Enqueue(async () =>
+        {
+            for (var index = 0; index < fragmentCount; index++)
+            {
+                var offset = index * fragmentBytes;
+                var fragment = MochaUdpMediaProtocol.CreateClientMediaFragment(
+                    cmd, sequenceNumber, timestampMs, isKeyFrame, index, fragmentCount,
+                    payload.AsSpan(offset, Math.Min(fragmentBytes, payload.Length - offset)));
+                await _udp!.SendAsync(fragment, ct);
+            }
+        });
+    }
+
+    public async Task RequestVideoKeyFrameAsync()
+        => await _udp!.SendAsync(MochaUdpMediaProtocol.CreateVideoKeyFrameRequest());
+
+    public void Close()
+    {
+        _closed = true;
+        _udp?.Dispose();
+        _writes.Release();
+    }
+
+    private async Task ReceiveLoopAsync()
+    {
+        while (true)
+        {
+            UdpReceiveResult received;
+            try
+            {
+                received = await _udp!.ReceiveAsync();
+            }
+            catch (Exception)
+            {
+                // Also reached when the relay's port answers "unreachable".
+                if (!_closed)
+                {
+                    Disconnected?.Invoke(this, EventArgs.Empty);
+                }
+
+                return;
+            }
+
+            if (MochaUdpMediaProtocol.TryParseVideoKeyFrameRequest(received.Buffer, out _))
+            {
+                VideoKeyFrameRequested?.Invoke();
+            }
+            else if (MochaUdpMediaProtocol.TryParseMediaFragment(received.Buffer, out var fragment) &&
+                     Reassemble(fragment!) is { } payload)
+            {
+                MediaPacketReceived?.Invoke(new MochaUdpReceivedMediaPacket(
+                    fragment!.Cmd, fragment.SenderUserId, payload, fragment.SequenceNumber, fragment.PresentationTimestampMs, fragment.IsKeyFrame));
+            }
+        }
+    }
+
+    /// <summary>
+    /// Returns the whole payload once its last missing fragment arrives, and otherwise null.
+    /// </summary>
+    private byte[]? Reassemble(MochaUdpMediaPacketFragment fragment)
+    {
+        if (fragment.FragmentCount == 1)
+        {
+            return fragment.Payload;
+        }
+
+        var key = (fragment.SenderUserId, fragment.Cmd, fragment.SequenceNumber);
+        if (!_partialPackets.TryGetValue(key, out var parts))
+        {
+            parts = new byte[fragment.FragmentCount][];
+            _partialPackets[key] = parts;
+        }
+
+        parts[fragment.FragmentIndex] = fragment.Payload;
+        if (parts.Any(part => part is null))
+        {
+            return null;
+        }
+
+        // Packets that lost a fragment and are well behind this one will not complete any more.
+        foreach (var stale in _partialPackets.Keys.Where(other =>
+                     other == key || (other.Sender == key.SenderUserId && other.Cmd == key.Cmd && other.Sequence < key.SequenceNumber - 64)).ToList())
+        {
+            _partialPackets.Remove(stale);
+        }
+
+        return parts.SelectMany(part => part!).ToArray();
+    }
+}
