@@ -301,11 +301,6 @@ public partial class MainWindow : Window
 
     private void OnContactAddedMe(ContactListEntry contact)
     {
-        if (FindContact(contact.UserId) is null)
-        {
-            _contacts.Add(CreateRosterEntry(MochaRoster.Normalize(contact) with { IsBlocked = IsBlocked(contact.UserId) }));
-        }
-
         var name = string.IsNullOrWhiteSpace(contact.DisplayName) ? contact.Username : contact.DisplayName;
         Alert(MochaToastKind.Alert, "invite", name, $"{name} ({contact.Username}) has added you to their contact list.", _options.AlertWhenOthersAddMe);
     }

@@ -22,7 +22,8 @@ public sealed record MochaServiceStandInOptions(
     int PassportPort = 0,
     int Port = 0,
     string? EmoticonsDirectory = null,
-    string? UpdatesDirectory = null);
+    string? UpdatesDirectory = null,
+    string? LegalDirectory = null);
 
 public sealed class MochaServiceStandIn(MochaServiceStandInOptions options)
 {
@@ -45,6 +46,7 @@ public sealed class MochaServiceStandIn(MochaServiceStandInOptions options)
         _passport = builder.Build();
         _passport.MapPost("/api/messenger/register", Register);
         _passport.MapPost("/api/messenger/login", Login);
+        MochaStandInAccountPaths.Map(_passport, _state, options.LegalDirectory);
         await _passport.StartAsync();
         PassportPort = new Uri(_passport.Urls.First()).Port;
 

@@ -1,4 +1,4 @@
-// The stand-in's state, all in memory: users, their contacts and presence, Passport sessions,
+// The stand-in's state, all in memory: users, their contacts, profile and presence, Passport sessions,
 // conversation sessions with their participants and tickets, and the media relay members.
 using System.Net;
 using System.Security.Cryptography;
@@ -11,7 +11,11 @@ internal sealed class MochaStandInUser(string userId, string username, string di
 {
     public string UserId { get; } = userId;
     public string Username { get; } = username;
-    public string DisplayName { get; } = displayName;
+    public string DisplayName { get; set; } = displayName;
+    public string PersonalMessage { get; set; } = string.Empty;
+    public IReadOnlyList<SocialHandleEntry> SocialHandles { get; set; } = [];
+    public string AcceptedEulaRevision { get; set; } = string.Empty;
+    public string AcceptedPrivacyPolicyRevision { get; set; } = string.Empty;
     public byte[] PasswordSalt { get; } = passwordSalt;
     public byte[] PasswordHash { get; } = passwordHash;
     public HashSet<string> ContactIds { get; } = [];
@@ -65,7 +69,7 @@ internal sealed class MochaStandInState
         => CryptographicOperations.FixedTimeEquals(HashPassword(password, user.PasswordSalt), user.PasswordHash);
 
     public ContactListEntry ToContact(MochaStandInUser user)
-        => new(user.UserId, user.Username, user.DisplayName, string.Empty, false, user.VisibleStatus, string.Empty);
+        => new(user.UserId, user.Username, user.DisplayName, string.Empty, false, user.VisibleStatus, user.PersonalMessage, user.SocialHandles);
 
     /// <summary>
     /// The online users who list this user as a contact; they hear of its presence.

@@ -1,5 +1,5 @@
 // Command line of the stand-in for the Mocha service:
-//   MochaServiceStandIn [--passport-port N] [--port N] [--emoticons <dir>] [--updates <dir>]
+//   MochaServiceStandIn [--passport-port N] [--port N] [--emoticons <dir>] [--updates <dir>] [--legal <dir>]
 // It listens on loopback until Ctrl+C.
 using Valvaren.StandIn;
 
@@ -12,6 +12,7 @@ for (var i = 0; i + 1 < args.Length; i += 2)
         "--port" => options with { Port = int.Parse(args[i + 1]) },
         "--emoticons" => options with { EmoticonsDirectory = args[i + 1] },
         "--updates" => options with { UpdatesDirectory = args[i + 1] },
+        "--legal" => options with { LegalDirectory = args[i + 1] },
         _ => throw new ArgumentException($"Unknown option {args[i]}.")
     };
 }
