@@ -189,8 +189,13 @@ public partial class MainWindow
         return proxy;
     }
 
-    private Task ConnectThroughProxyAsync(MochaServiceConnection connection) =>
-        connection.ConnectAsync(_startup.ServerHost, _startup.ServerPort);
+    /// <summary>
+    /// The same proxy for the service connection, handshaking as its ProxyType names.
+    /// </summary>
+    private MochaProxySettings? CreateServiceProxy() =>
+        _options.UseProxyServer && !string.IsNullOrWhiteSpace(_options.ProxyServer)
+            ? new MochaProxySettings(_options.ProxyType, _options.ProxyServer, int.TryParse(_options.ProxyPort, out var port) ? port : 1080, _options.ProxyUserId, _options.ProxyPassword)
+            : null;
 
     private async void OptionsMenuItem_Click(object sender, RoutedEventArgs e)
     {

@@ -101,7 +101,7 @@ public partial class MainWindow : Window
             RememberSignIn(credentials.Value.Username, credentials.Value.Password, remember);
             _credentials = credentials;
             _passportClient = new MochaHttpsJsonClient(_mochaRootCa, login.SessionToken, CreateProxy());
-            var notification = new MochaServiceConnection();
+            var notification = new MochaServiceConnection { Proxy = CreateServiceProxy() };
             notification.PresenceChanged += (userId, status) => Dispatcher.BeginInvoke(() => OnPresenceChanged(userId, status));
             notification.ConversationInvited += invitation => Dispatcher.BeginInvoke(() => _ = JoinConversationAsync(invitation));
             notification.ContactAddedMe += contact => Dispatcher.BeginInvoke(() => OnContactAddedMe(contact));
@@ -112,7 +112,7 @@ public partial class MainWindow : Window
                     SignOut("You were signed out of Mocha Messenger Service.");
                 }
             });
-            await ConnectThroughProxyAsync(notification);
+            await notification.ConnectAsync(_startup.ServerHost, _startup.ServerPort);
             _me = await notification.SignInAsync(login.SessionToken);
             if (string.IsNullOrWhiteSpace(_options.DisplayName))
             {

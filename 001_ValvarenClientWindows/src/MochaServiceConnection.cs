@@ -68,11 +68,22 @@ internal sealed class MochaServiceConnection
 
     public event EventHandler? Disconnected;
 
+    /// <summary>
+    /// The proxy this connection goes through, and with it the switchboard and companion
+    /// connections made from it; null for a direct connection.
+    /// </summary>
+    public MochaProxySettings? Proxy { get; init; }
+
     public async Task ConnectAsync(string host, int port)
     {
         _client = new TcpClient { NoDelay = true };
-        await _client.ConnectAsync(host, port);
+        await _client.ConnectAsync(Proxy?.Server ?? host, Proxy?.Port ?? port);
         _stream = _client.GetStream();
+        if (Proxy is not null)
+        {
+            await MochaProxyHandshake.ConnectAsync(_stream, Proxy, host, port);
+        }
+
         ConnectedHost = host;
         ConnectedPort = port;
         _ = Task.Run(ReceiveLoopAsync);
@@ -141,7 +152,7 @@ internal sealed class MochaServiceConnection
     /// authentication for <see cref="AuthenticateMediaAsync"/>.
     /// </summary>
     public MochaServiceConnection CreateCompanionConnection()
-        => new() { UserId = UserId, _sessionId = _sessionId, _mediaTicket = _mediaTicket };
+        => new() { Proxy = Proxy, UserId = UserId, _sessionId = _sessionId, _mediaTicket = _mediaTicket };
 
     /// <summary>
     /// Payloads sent from here on wait for <see cref="FlushPending"/>. False when refused.
@@ -173,7 +184,7 @@ internal sealed class MochaServiceConnection
 
     private async Task<MochaServiceConnection> JoinAsync(string sessionId, string ticket)
     {
-        var switchboard = new MochaServiceConnection();
+        var switchboard = new MochaServiceConnection { Proxy = Proxy };
         try
         {
             await switchboard.ConnectAsync(ConnectedHost!, ConnectedPort);
