@@ -77,7 +77,7 @@ internal static class MochaMessageFormatting
             font.Bold,
             font.Italic,
             font.Underline,
-            NormalizeColorHex(System.Drawing.ColorTranslator.ToHtml(color)));
+            NormalizeColorHex($"#{color.R:X2}{color.G:X2}{color.B:X2}"));
     }
 
     public static Brush ParseBrush(string colorHex)
