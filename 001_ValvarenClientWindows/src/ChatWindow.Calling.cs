@@ -67,45 +67,62 @@ public partial class ChatWindow
     /// </summary>
     private async Task ProcessOutgoingAudioQueueAsync()
     {
-        while (true)
+        var drained = false;
+        try
         {
-            byte[]? audioChunk;
-            lock (_outgoingAudioQueueSync)
+            while (true)
             {
-                // Clearing the running flag and leaving must happen under the lock; otherwise a
-                // producer could see the flag still set, skip starting a pump, and leave its chunk
-                // stranded.
-                if (_outgoingAudioQueue.Count == 0)
+                byte[]? audioChunk;
+                lock (_outgoingAudioQueueSync)
                 {
-                    _outgoingAudioPumpRunning = false;
-                    break;
+                    // Clearing the running flag and leaving must happen under the lock; otherwise a
+                    // producer could see the flag still set, skip starting a pump, and leave its chunk
+                    // stranded.
+                    if (_outgoingAudioQueue.Count == 0)
+                    {
+                        _outgoingAudioPumpRunning = false;
+                        drained = true;
+                        break;
+                    }
+
+                    audioChunk = _outgoingAudioQueue.Dequeue();
                 }
 
-                audioChunk = _outgoingAudioQueue.Dequeue();
-            }
+                // Chunks queued before the call ended are drained and discarded rather than sent.
+                if (!_isVoiceConversationActive || audioChunk is not { Length: > 0 })
+                {
+                    continue;
+                }
 
-            // Chunks queued before the call ended are drained and discarded rather than sent.
-            if (!_isVoiceConversationActive || audioChunk is not { Length: > 0 })
+                // The codec session is read once into a local so a concurrent teardown cannot null it
+                // between the check and the encode.
+                var sendAudioSession = _activeVoiceCodecSession;
+                if (sendAudioSession is null)
+                {
+                    continue;
+                }
+
+                var audioBytes = sendAudioSession.EncodeAudioFrame(audioChunk);
+                // An empty encode result means no packet for this chunk, so nothing is sent.
+                if (audioBytes.Length == 0)
+                {
+                    continue;
+                }
+
+                await SendOutgoingAudioChunkAsync(audioBytes);
+            }
+        }
+        finally
+        {
+            // An encode or send failure leaves the loop before the queue is drained; the flag is
+            // cleared here, as the video pump does, so the next chunk starts a new pump.
+            if (!drained)
             {
-                continue;
+                lock (_outgoingAudioQueueSync)
+                {
+                    _outgoingAudioPumpRunning = false;
+                }
             }
-
-            // The codec session is read once into a local so a concurrent teardown cannot null it
-            // between the check and the encode.
-            var sendAudioSession = _activeVoiceCodecSession;
-            if (sendAudioSession is null)
-            {
-                continue;
-            }
-
-            var audioBytes = sendAudioSession.EncodeAudioFrame(audioChunk);
-            // An empty encode result means no packet for this chunk, so nothing is sent.
-            if (audioBytes.Length == 0)
-            {
-                continue;
-            }
-
-            await SendOutgoingAudioChunkAsync(audioBytes);
         }
     }
 
