@@ -20,6 +20,7 @@ internal sealed record MediaCancelPayload2<TKind, TInviteId, TMode, TReason, TMe
     TReason Reason,
     TMessage Message);
 
+// The plain values of MochaMessageStyle; the style itself also carries its WPF views.
 internal sealed record MochaConversationMessageStyle(
     string FontFamilyName,
     double FontSizePoints,

@@ -9,35 +9,19 @@ public class ChatPayloadTests
         => JsonDocument.Parse(MochaConversationPayload.Serialize(payload)).RootElement;
 
     [Fact]
-    public void MediaInviteWrittenByTheInviterReadsBackUnderTheAudioNames()
+    public void NullMissingAndMistypedValuesReadAsAbsent()
     {
-        // The shape StartMediaConversationAsync sends for a voice call: video fields null.
-        var root = Parse(new
-        {
-            kind = "media-invite",
-            inviteId = "abc",
-            mode = MochaConversationPayload.ToWireMediaMode(MediaInviteMode.Voice),
-            audioCodecs = new[] { "opus", "pcm16" },
-            preferredAudioCodec = "opus",
-            audioSampleRate = 16000u,
-            audioChannels = (ushort)1,
-            audioFrameDurationMs = 20,
-            videoCodecs = (string[]?)null,
-            preferredVideoCodec = (string?)null,
-            videoFrameWidth = (int?)null
-        });
+        // A voice invite carries JSON null for its video fields; nothing may throw on them.
+        var root = JsonDocument.Parse(
+            """{"videoCodecs":null,"preferredVideoCodec":null,"videoFrameWidth":null,"audioCodecs":["opus",5],"audioSampleRate":16000,"accepted":"true"}""").RootElement;
 
-        Assert.Equal(MediaInviteMode.Voice, MochaConversationPayload.ParseMediaInviteMode(MochaConversationPayload.TryGetString(root, "mode")));
-        Assert.Equal(["opus", "pcm16"], MochaConversationPayload.TryGetStringArray(root, "audioCodecs"));
-        Assert.Equal("opus", MochaConversationPayload.TryGetString(root, "preferredAudioCodec"));
-        Assert.Equal(16000, MochaConversationPayload.TryGetInt32(root, "audioSampleRate"));
-        Assert.Equal(20, MochaConversationPayload.TryGetInt32(root, "audioFrameDurationMs"));
-        // JSON null and missing properties read as absent, never as a throw.
         Assert.Empty(MochaConversationPayload.TryGetStringArray(root, "videoCodecs"));
         Assert.Null(MochaConversationPayload.TryGetString(root, "preferredVideoCodec"));
         Assert.Equal(0, MochaConversationPayload.TryGetInt32(root, "videoFrameWidth"));
-        Assert.False(MochaConversationPayload.TryGetBool(root, "accepted"));
+        Assert.Equal(["opus", null], MochaConversationPayload.TryGetStringArray(root, "audioCodecs"));
         Assert.Null(MochaConversationPayload.TryGetString(root, "audioSampleRate"));
+        Assert.False(MochaConversationPayload.TryGetBool(root, "accepted"));
+        Assert.Null(MochaConversationPayload.TryGetString(root.GetProperty("audioCodecs"), "kind"));
     }
 
     [Fact]
@@ -55,6 +39,9 @@ public class ChatPayloadTests
             "message",
             "hi :)",
             new MochaConversationMessageStyle("Arial", 10.5, true, false, true, "#112233")));
+        // The main window reads these two for its message toast.
+        Assert.Equal("message", MochaConversationPayload.TryGetString(message, "kind"));
+        Assert.Equal("hi :)", MochaConversationPayload.TryGetString(message, "text"));
         Assert.Equal(10.5, message.GetProperty("style").GetProperty("fontSizePoints").GetDouble());
         Assert.Equal(
             new MochaConversationMessageStyle("Arial", 10.5, true, false, true, "#112233"),
@@ -76,12 +63,14 @@ public class ChatPayloadTests
     }
 
     [Fact]
-    public void ReceivedFilesStayInTheFolderAndNeverOverwrite()
+    public void ReceivedFileIsSavedInTheFolderAndNeverOverwrites()
     {
         var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         try
         {
-            var first = MochaConversationPayload.SaveReceivedFile(folder, "..\\..\\notes.txt", [1, 2]);
+            var sent = MochaConversationPayload.Deserialize<MochaConversationFilePayload>(
+                Parse(new MochaConversationFilePayload("file", "..\\..\\notes.txt", Convert.ToBase64String(new byte[] { 1, 2 }))))!;
+            var first = MochaConversationPayload.SaveReceivedFile(folder, sent.FileName, Convert.FromBase64String(sent.Data));
             var second = MochaConversationPayload.SaveReceivedFile(folder, "../notes.txt", [3]);
 
             Assert.Equal(Path.Combine(folder, "notes.txt"), first);
