@@ -139,13 +139,11 @@ internal sealed class MochaConversationSpeakerPlayer : IDisposable
     /// </summary>
     public byte[] ApplyAcousticEchoCancellation(byte[] micPcm)
     {
-        MochaSpeexEchoCanceller? echoCanceller;
+        // Under the lock, so Stop cannot dispose the canceller while it runs.
         lock (_sync)
         {
-            echoCanceller = _echoCanceller;
+            return _echoCanceller?.Cancel(micPcm) ?? micPcm;
         }
-
-        return echoCanceller?.Cancel(micPcm) ?? micPcm;
     }
 
     /// <summary>

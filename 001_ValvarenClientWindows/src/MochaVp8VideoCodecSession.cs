@@ -99,8 +99,8 @@ internal sealed class MochaVp8VideoCodecSession : IDisposable
                 var packet = Marshal.PtrToStructure<vpx_codec_cx_pkt_frame_t>(packetPointer);
                 if (packet.kind == VPX_CODEC_CX_FRAME_PKT)
                 {
-                    var bytes = new byte[(int)packet.sz];
-                    Marshal.Copy(packet.buf, bytes, 0, bytes.Length);
+                    var bytes = new byte[(int)packet.frame.sz];
+                    Marshal.Copy(packet.frame.buf, bytes, 0, bytes.Length);
                     packets.Write(bytes);
                 }
             }

@@ -128,12 +128,19 @@ internal static class MochaVpxNativeMethods
     }
 
     /// <summary>
-    /// The head of vpx_codec_cx_pkt_t: the kind, then the frame member of the data union.
+    /// The head of vpx_codec_cx_pkt_t: the kind, then the frame member of the data union, which is
+    /// nested so that it starts at the union's 8-byte alignment on 32-bit Windows too.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
     internal struct vpx_codec_cx_pkt_frame_t
     {
         public int kind;
+        public vpx_codec_cx_pkt_frame_data_t frame;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct vpx_codec_cx_pkt_frame_data_t
+    {
         public IntPtr buf;
         public nuint sz;
         public long pts;
@@ -141,42 +148,42 @@ internal static class MochaVpxNativeMethods
         public uint flags;
     }
 
-    [DllImport(MochaNativeCodecLibraries.Vpx)]
+    [DllImport(MochaNativeCodecLibraries.Vpx, CallingConvention = CallingConvention.Cdecl)]
     internal static extern IntPtr vpx_codec_vp8_cx();
 
-    [DllImport(MochaNativeCodecLibraries.Vpx)]
+    [DllImport(MochaNativeCodecLibraries.Vpx, CallingConvention = CallingConvention.Cdecl)]
     internal static extern IntPtr vpx_codec_vp8_dx();
 
-    [DllImport(MochaNativeCodecLibraries.Vpx)]
+    [DllImport(MochaNativeCodecLibraries.Vpx, CallingConvention = CallingConvention.Cdecl)]
     internal static extern int vpx_codec_enc_config_default(IntPtr iface, IntPtr cfg, uint usage);
 
-    [DllImport(MochaNativeCodecLibraries.Vpx)]
+    [DllImport(MochaNativeCodecLibraries.Vpx, CallingConvention = CallingConvention.Cdecl)]
     internal static extern int vpx_codec_enc_init_ver(IntPtr ctx, IntPtr iface, IntPtr cfg, CLong flags, int ver);
 
-    [DllImport(MochaNativeCodecLibraries.Vpx)]
+    [DllImport(MochaNativeCodecLibraries.Vpx, CallingConvention = CallingConvention.Cdecl)]
     internal static extern int vpx_codec_dec_init_ver(IntPtr ctx, IntPtr iface, IntPtr cfg, CLong flags, int ver);
 
-    [DllImport(MochaNativeCodecLibraries.Vpx)]
+    [DllImport(MochaNativeCodecLibraries.Vpx, CallingConvention = CallingConvention.Cdecl)]
     internal static extern int vpx_codec_encode(IntPtr ctx, IntPtr img, long pts, CULong duration, CLong flags, CULong deadline);
 
-    [DllImport(MochaNativeCodecLibraries.Vpx)]
+    [DllImport(MochaNativeCodecLibraries.Vpx, CallingConvention = CallingConvention.Cdecl)]
     internal static extern IntPtr vpx_codec_get_cx_data(IntPtr ctx, ref IntPtr iter);
 
-    [DllImport(MochaNativeCodecLibraries.Vpx)]
+    [DllImport(MochaNativeCodecLibraries.Vpx, CallingConvention = CallingConvention.Cdecl)]
     internal static extern int vpx_codec_decode(IntPtr ctx, byte[] data, uint dataSize, IntPtr userPriv, CLong deadline);
 
-    [DllImport(MochaNativeCodecLibraries.Vpx)]
+    [DllImport(MochaNativeCodecLibraries.Vpx, CallingConvention = CallingConvention.Cdecl)]
     internal static extern IntPtr vpx_codec_get_frame(IntPtr ctx, ref IntPtr iter);
 
-    [DllImport(MochaNativeCodecLibraries.Vpx)]
+    [DllImport(MochaNativeCodecLibraries.Vpx, CallingConvention = CallingConvention.Cdecl)]
     internal static extern int vpx_codec_destroy(IntPtr ctx);
 
-    [DllImport(MochaNativeCodecLibraries.Vpx)]
+    [DllImport(MochaNativeCodecLibraries.Vpx, CallingConvention = CallingConvention.Cdecl)]
     internal static extern IntPtr vpx_img_alloc(IntPtr img, int fmt, uint width, uint height, uint align);
 
-    [DllImport(MochaNativeCodecLibraries.Vpx)]
+    [DllImport(MochaNativeCodecLibraries.Vpx, CallingConvention = CallingConvention.Cdecl)]
     internal static extern void vpx_img_free(IntPtr img);
 
-    [DllImport(MochaNativeCodecLibraries.Vpx)]
+    [DllImport(MochaNativeCodecLibraries.Vpx, CallingConvention = CallingConvention.Cdecl)]
     internal static extern IntPtr vpx_codec_error(IntPtr ctx);
 }

@@ -78,6 +78,18 @@ public class MediaCodecTests
     }
 
     [Fact]
+    public void OpusNoiseReductionLowersSteadyNoise()
+    {
+        var random = new Random(3);
+        var reduction = new MochaOpusNoiseReduction();
+        var frames = Enumerable.Range(0, 150).Select(_ => Pcm(Enumerable.Range(0, 320).Select(_ => random.NextDouble() * 2000 - 1000))).ToList();
+        var output = frames.Select(reduction.ApplyToPcm16Mono).ToList();
+
+        Assert.Equal(640, output[^1].Length);
+        Assert.True(output.TakeLast(20).Average(Rms) < frames.TakeLast(20).Average(Rms) / 2);
+    }
+
+    [Fact]
     public void SpeexEchoCancellationLowersAKnownEcho()
     {
         var random = new Random(7);
