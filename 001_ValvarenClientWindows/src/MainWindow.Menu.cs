@@ -168,33 +168,33 @@ public partial class MainWindow
     /// </summary>
     private IWebProxy? CreateProxy()
     {
-        if (!_options.UseProxyServer || string.IsNullOrWhiteSpace(_options.ProxyServer))
+        if (CreateServiceProxy() is not { } settings)
         {
             return null;
         }
 
-        var scheme = _options.ProxyType switch
+        var scheme = settings.ProxyType switch
         {
             "SOCKS Version 5" => "socks5",
             "HTTP" => "http",
             _ => "socks4"
         };
-        var port = string.IsNullOrWhiteSpace(_options.ProxyPort) ? string.Empty : $":{_options.ProxyPort}";
-        var proxy = new WebProxy($"{scheme}://{_options.ProxyServer}{port}");
-        if (!string.IsNullOrWhiteSpace(_options.ProxyUserId))
+        var proxy = new WebProxy($"{scheme}://{settings.Server}:{settings.Port}");
+        if (!string.IsNullOrWhiteSpace(settings.UserId))
         {
-            proxy.Credentials = new NetworkCredential(_options.ProxyUserId, _options.ProxyPassword);
+            proxy.Credentials = new NetworkCredential(settings.UserId, settings.Password);
         }
 
         return proxy;
     }
 
     /// <summary>
-    /// The same proxy for the service connection, handshaking as its ProxyType names.
+    /// The same proxy for the service connection, handshaking as its ProxyType names; a blank or
+    /// bad port is 1080.
     /// </summary>
     private MochaProxySettings? CreateServiceProxy() =>
         _options.UseProxyServer && !string.IsNullOrWhiteSpace(_options.ProxyServer)
-            ? new MochaProxySettings(_options.ProxyType, _options.ProxyServer, int.TryParse(_options.ProxyPort, out var port) ? port : 1080, _options.ProxyUserId, _options.ProxyPassword)
+            ? new MochaProxySettings(_options.ProxyType, _options.ProxyServer, int.TryParse(_options.ProxyPort, out var port) && port is > 0 and < 65536 ? port : 1080, _options.ProxyUserId, _options.ProxyPassword)
             : null;
 
     private async void OptionsMenuItem_Click(object sender, RoutedEventArgs e)
@@ -220,7 +220,14 @@ public partial class MainWindow
         }
         else
         {
-            await PublishProfileAsync();
+            try
+            {
+                await PublishProfileAsync();
+            }
+            catch (Exception ex) when (ex is HttpRequestException or System.Security.Authentication.AuthenticationException)
+            {
+                // The profile is published again at the next sign-in.
+            }
         }
     }
 
@@ -421,9 +428,18 @@ public partial class MainWindow
 
     private async void ServiceStatusMenuItem_Click(object sender, RoutedEventArgs e)
     {
-        if (IsSignedIn)
+        if (!IsSignedIn)
+        {
+            return;
+        }
+
+        try
         {
             await ShowServiceStatusAsync();
+        }
+        catch (Exception ex) when (ex is HttpRequestException or JsonException or System.Security.Authentication.AuthenticationException)
+        {
+            MessageBox.Show(this, $"Mocha Passport could not show the service status right now.\r\n\r\n{ex.Message}", "Mocha Messenger", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 

@@ -117,6 +117,7 @@ public partial class MainWindow : Window
 
         _isSigningIn = true;
         SetSignedOutView("Signing in...");
+        MochaServiceConnection? notification = null;
         try
         {
             var login = await LoginToPassportAsync(credentials.Value.Username, credentials.Value.Password);
@@ -128,7 +129,7 @@ public partial class MainWindow : Window
             RememberSignIn(credentials.Value.Username, credentials.Value.Password, remember);
             _credentials = credentials;
             _passportClient = new MochaHttpsJsonClient(_mochaRootCa, login.SessionToken, CreateProxy());
-            var notification = new MochaServiceConnection { Proxy = CreateServiceProxy() };
+            notification = new MochaServiceConnection { Proxy = CreateServiceProxy() };
             notification.PresenceChanged += (userId, status) => Dispatcher.BeginInvoke(() => OnPresenceChanged(userId, status));
             notification.ConversationInvited += invitation => Dispatcher.BeginInvoke(() => _ = JoinConversationAsync(invitation));
             notification.ContactAddedMe += contact => Dispatcher.BeginInvoke(() => OnContactAddedMe(contact));
@@ -169,10 +170,8 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            _notification?.Close();
-            _notification = null;
-            _me = null;
-            SetSignedOutView(DescribeFailure(ex));
+            notification?.Close();
+            SignOut(DescribeFailure(ex));
         }
         finally
         {

@@ -12,7 +12,7 @@ namespace Valvaren.Client.Windows;
 internal static class MochaRoster
 {
     /// <summary>
-    /// One row per contact id (first wins), blocked when Passport, the login or the options say so,
+    /// One row per contact id (first wins), blocked when the entry, the login's blocked ids or the options say so,
     /// status upper-cased with offline for a blank one, social handles normalised.
     /// </summary>
     public static IReadOnlyList<ContactListEntry> FromLogin(PassportMessengerLoginResponse login, IEnumerable<string> blockedContactIds)
@@ -30,8 +30,6 @@ internal static class MochaRoster
         Status = string.IsNullOrWhiteSpace(contact.Status) ? "FLN" : contact.Status.Trim().ToUpperInvariant(),
         SocialHandles = MochaSocialHandleCatalog.Normalize(contact.SocialHandles)
     };
-
-    public static bool IsOnline(string? status) => status is not (null or "FLN" or "HDN");
 }
 
 internal enum MochaLegalNoticeAction
