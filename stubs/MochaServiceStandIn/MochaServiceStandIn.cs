@@ -47,6 +47,7 @@ public sealed class MochaServiceStandIn(MochaServiceStandInOptions options)
         _passport.MapPost("/api/messenger/register", Register);
         _passport.MapPost("/api/messenger/login", Login);
         MochaStandInAccountPaths.Map(_passport, _state, options.LegalDirectory);
+        MochaStandInPackagePaths.Map(_passport, options.EmoticonsDirectory, options.UpdatesDirectory);
         await _passport.StartAsync();
         PassportPort = new Uri(_passport.Urls.First()).Port;
 

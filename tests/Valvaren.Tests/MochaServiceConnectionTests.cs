@@ -102,11 +102,11 @@ public sealed class MochaServiceConnectionTests : IAsyncLifetime
             Assert.True(await companion.AuthenticateMediaAsync(channel));
         }
 
-        bobVideo.PayloadReceived += (_, _) => Assert.Fail("Audio reached the video channel.");
+        var videoPayloads = 0;
+        bobVideo.PayloadReceived += (_, _) => videoPayloads++;
         var audio = Expect<(string, byte[])>(handler => bobAudio.PayloadReceived += (cmd, bytes) => handler((cmd, bytes)));
         var send = annAudio.SendPayloadAsync("AUD", [9, 8, 7]);
         // Held until the caller flushes after authentication.
-        await Task.Delay(100);
         Assert.Equal(1, annAudio.PendingWriteCount);
         annAudio.FlushPending();
         await send;
@@ -121,6 +121,7 @@ public sealed class MochaServiceConnectionTests : IAsyncLifetime
         var late = Track(annSb.CreateCompanionConnection());
         await late.ConnectAsync(annSb.ConnectedHost!, annSb.ConnectedPort);
         Assert.False(await late.AuthenticateMediaAsync("audio"));
+        Assert.Equal(0, videoPayloads);
     }
 
     [Fact]
