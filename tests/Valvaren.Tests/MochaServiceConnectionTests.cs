@@ -187,7 +187,7 @@ public sealed class MochaServiceConnectionTests : IAsyncLifetime
         Assert.Null(connection.UserId);
     }
 
-    internal async Task<(MochaServiceConnection AnnSb, MochaServiceConnection BobSb)> StartConversationAsync()
+    private async Task<(MochaServiceConnection AnnSb, MochaServiceConnection BobSb)> StartConversationAsync()
     {
         var (ann, _) = await SignInAsync("ann@example.test", "Ann A");
         var (bob, bobClaims) = await SignInAsync("bob@example.test", "Bob B");
@@ -226,7 +226,7 @@ public sealed class MochaServiceConnectionTests : IAsyncLifetime
         return connection;
     }
 
-    internal static Task<T> Expect<T>(Action<Action<T>> subscribe)
+    private static Task<T> Expect<T>(Action<Action<T>> subscribe)
     {
         var seen = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
         subscribe(value => seen.TrySetResult(value));
