@@ -494,6 +494,22 @@ public partial class MainWindow
         var message = new MenuItem { Header = "Send an Instant Message" };
         message.Click += async (_, _) => await StartConversationAsync(contact.UserId);
         ContactContextMenu.Items.Add(message);
+        var sendFile = new MenuItem { Header = "Send a File..." };
+        sendFile.Click += async (_, _) =>
+        {
+            var dialog = new OpenFileDialog();
+            if (dialog.ShowDialog(this) == true)
+            {
+                (await StartConversationAsync(contact.UserId))?.QueueFileSend(dialog.FileName);
+            }
+        };
+        ContactContextMenu.Items.Add(sendFile);
+        var voiceCall = new MenuItem { Header = "Start a Voice Conversation" };
+        voiceCall.Click += async (_, _) => (await StartConversationAsync(contact.UserId))?.QueueMediaConversation(MediaInviteMode.Voice);
+        ContactContextMenu.Items.Add(voiceCall);
+        var videoCall = new MenuItem { Header = "Start a Video Conversation" };
+        videoCall.Click += async (_, _) => (await StartConversationAsync(contact.UserId))?.QueueMediaConversation(MediaInviteMode.VideoAndVoice);
+        ContactContextMenu.Items.Add(videoCall);
         var block = new MenuItem { Header = "Block", IsEnabled = !contact.IsBlocked };
         block.Click += (_, _) => BlockContact(contact.UserId);
         ContactContextMenu.Items.Add(block);

@@ -386,29 +386,36 @@ public partial class MainWindow : Window
     private string ResolveUserId(string identifier) =>
         _contacts.FirstOrDefault(contact => string.Equals(contact.Username, identifier, StringComparison.OrdinalIgnoreCase))?.UserId ?? identifier;
 
-    private async Task StartConversationAsync(string userId)
+    /// <summary>
+    /// The conversation window with the contact, the open one if there is one; null when none
+    /// could be opened.
+    /// </summary>
+    private async Task<ChatWindow?> StartConversationAsync(string userId)
     {
         if (_notification is null)
         {
-            return;
+            return null;
         }
 
         var open = _conversations.FirstOrDefault(conversation => string.Equals(conversation.TargetUserId, userId, StringComparison.OrdinalIgnoreCase));
         if (open is not null)
         {
             open.Window.Activate();
-            return;
+            return open.Window;
         }
 
         try
         {
             var switchboard = await _notification.OpenConversationAsync(userId);
             var contact = FindContact(userId);
-            OpenChatWindow(switchboard, userId, contact?.Username, contact?.DisplayName).Show();
+            var window = OpenChatWindow(switchboard, userId, contact?.Username, contact?.DisplayName);
+            window.Show();
+            return window;
         }
         catch (Exception ex)
         {
             MessageBox.Show(this, $"The conversation could not be started.\r\n\r\n{DescribeFailure(ex)}", "Mocha Messenger", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return null;
         }
     }
 

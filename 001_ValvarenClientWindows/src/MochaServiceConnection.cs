@@ -21,6 +21,11 @@ internal sealed class MochaServiceConnection
     private readonly MochaPendingWriteQueue _writes = new();
     private readonly List<(string UserId, string Username, string DisplayName)> _participantsOnJoin = [];
     private Action<string, string, string>? _participantJoined;
+    private Action<string>? _participantLeft;
+    private Action<string, string>? _conversationPayloadReceived;
+    private readonly object _heldGate = new();
+    private readonly Dictionary<string, List<Command>?> _heldUntilSubscribed = new() { ["JOI"] = [], ["BYE"] = [], ["MSG"] = [] };
+    private volatile bool _receiveEnded;
     private TcpClient? _client;
     private Stream? _stream;
     private int _lastTrid;
@@ -46,23 +51,37 @@ internal sealed class MochaServiceConnection
 
     /// <summary>
     /// A handler added after the join first hears of the participants that were already there.
+    /// Joins, leaves and payloads that arrive before the first handler of their event is added
+    /// are held and replayed to it, so the window opened after a join misses none of them.
     /// </summary>
     public event Action<string, string, string>? ParticipantJoined
     {
         add
         {
-            _participantJoined += value;
-            foreach (var (userId, username, displayName) in _participantsOnJoin.ToArray())
+            lock (_heldGate)
             {
-                value?.Invoke(userId, username, displayName);
+                foreach (var (userId, username, displayName) in _participantsOnJoin.ToArray())
+                {
+                    value?.Invoke(userId, username, displayName);
+                }
+
+                AddConversationHandler(ref _participantJoined, value, "JOI");
             }
         }
         remove => _participantJoined -= value;
     }
 
-    public event Action<string>? ParticipantLeft;
+    public event Action<string>? ParticipantLeft
+    {
+        add => AddConversationHandler(ref _participantLeft, value, "BYE");
+        remove => _participantLeft -= value;
+    }
 
-    public event Action<string, string>? ConversationPayloadReceived;
+    public event Action<string, string>? ConversationPayloadReceived
+    {
+        add => AddConversationHandler(ref _conversationPayloadReceived, value, "MSG");
+        remove => _conversationPayloadReceived -= value;
+    }
 
     public event Action<string, byte[]>? PayloadReceived;
 
@@ -127,7 +146,10 @@ internal sealed class MochaServiceConnection
     public Task<MochaServiceConnection> JoinConversationAsync(MochaConversationInvitation invitation)
         => JoinAsync(invitation.SessionId, invitation.Ticket);
 
-    public Task InviteAsync(string contactUserId) => RequestOrThrowAsync("CAL", contactUserId);
+    /// <summary>
+    /// Takes a user id or a sign-in name.
+    /// </summary>
+    public Task InviteAsync(string contactUserId) => RequestOrThrowAsync("CAL", Encode(contactUserId));
 
     public Task SendConversationPayloadAsync(string json)
         => _writes.Enqueue(() => WriteAsync(new Command("MSG", NextTrid(), [], Encoding.UTF8.GetBytes(json))));
@@ -214,6 +236,11 @@ internal sealed class MochaServiceConnection
         var trid = NextTrid();
         var reply = new TaskCompletionSource<Command>(TaskCreationOptions.RunContinuationsAsynchronously);
         _replies[trid] = reply;
+        if (_receiveEnded && _replies.TryRemove(trid, out _))
+        {
+            throw new IOException("The connection to the Mocha service was closed.");
+        }
+
         await WriteAsync(new Command(cmd, trid, args, null));
         return await reply.Task;
     }
@@ -250,6 +277,7 @@ internal sealed class MochaServiceConnection
         }
         finally
         {
+            _receiveEnded = true;
             foreach (var trid in _replies.Keys)
             {
                 if (_replies.TryRemove(trid, out var reply))
@@ -285,14 +313,19 @@ internal sealed class MochaServiceConnection
             case "IRO":
                 _participantsOnJoin.Add((args[0], Decode(args[1]), Decode(args[2])));
                 break;
-            case "JOI":
-                _participantJoined?.Invoke(args[0], Decode(args[1]), Decode(args[2]));
-                break;
-            case "BYE":
-                ParticipantLeft?.Invoke(args[0]);
-                break;
-            case "MSG":
-                ConversationPayloadReceived?.Invoke(args[0], Encoding.UTF8.GetString(command.Payload!));
+            case "JOI" or "BYE" or "MSG":
+                lock (_heldGate)
+                {
+                    if (_heldUntilSubscribed[command.Cmd] is { } held)
+                    {
+                        held.Add(command);
+                    }
+                    else
+                    {
+                        DispatchConversation(command);
+                    }
+                }
+
                 break;
             case "AUD" or "VID":
                 PayloadReceived?.Invoke(command.Cmd, command.Payload!);
@@ -303,6 +336,35 @@ internal sealed class MochaServiceConnection
                     reply.TrySetResult(command);
                 }
 
+                break;
+        }
+    }
+
+    private void AddConversationHandler<T>(ref T? handlers, T? handler, string cmd)
+        where T : Delegate
+    {
+        lock (_heldGate)
+        {
+            handlers = (T?)Delegate.Combine(handlers, handler);
+            var held = _heldUntilSubscribed[cmd] ?? [];
+            _heldUntilSubscribed[cmd] = null;
+            held.ForEach(DispatchConversation);
+        }
+    }
+
+    private void DispatchConversation(Command command)
+    {
+        var args = command.Args;
+        switch (command.Cmd)
+        {
+            case "JOI":
+                _participantJoined?.Invoke(args[0], Decode(args[1]), Decode(args[2]));
+                break;
+            case "BYE":
+                _participantLeft?.Invoke(args[0]);
+                break;
+            default:
+                _conversationPayloadReceived?.Invoke(args[0], Encoding.UTF8.GetString(command.Payload!));
                 break;
         }
     }

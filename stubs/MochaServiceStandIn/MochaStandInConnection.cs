@@ -105,7 +105,8 @@ internal sealed class MochaStandInConnection(TcpClient client, MochaStandInState
                     Send("ANS", trid, "OK", mediaTicket);
                     return;
                 case "CAL" when args.Count == 1 && _session is not null && _mediaChannel is null:
-                    if (!state.Users.TryGetValue(args[0], out var invited))
+                    var invitedName = Uri.UnescapeDataString(args[0]);
+                    if ((state.Users.GetValueOrDefault(invitedName) ?? state.FindByUsername(invitedName)) is not { } invited)
                     {
                         Send("ERR", trid, "UNKNOWN_USER");
                         return;

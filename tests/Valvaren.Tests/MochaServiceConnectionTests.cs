@@ -179,6 +179,25 @@ public sealed class MochaServiceConnectionTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task What_arrives_before_the_window_subscribes_is_replayed_and_sign_in_names_are_invited()
+    {
+        var (annSb, bobSb) = await StartConversationAsync();
+        await annSb.SendConversationPayloadAsync("{\"kind\":\"typing\"}");
+        // Each side's next answer comes after what the service relayed before it.
+        await annSb.InviteAsync("BOB@example.test");
+        await bobSb.InviteAsync(annSb.UserId!);
+        var received = Expect<(string, string)>(handler => bobSb.ConversationPayloadReceived += (id, json) => handler((id, json)));
+        Assert.Equal((annSb.UserId, "{\"kind\":\"typing\"}"), await received);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => annSb.InviteAsync("nobody@example.test"));
+
+        // A request after the service has gone fails instead of waiting for an answer for ever.
+        var disconnected = Expect<object?>(handler => bobSb.Disconnected += (sender, _) => handler(sender));
+        await _standIn.StopAsync();
+        await disconnected;
+        await Assert.ThrowsAsync<IOException>(() => bobSb.InviteAsync(annSb.UserId!).WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
     public async Task A_bad_session_token_is_refused()
     {
         var connection = Track(new MochaServiceConnection());
