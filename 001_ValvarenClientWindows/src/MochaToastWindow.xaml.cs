@@ -122,9 +122,4 @@ internal partial class MochaToastWindow : Window
         BeginClose();
         _changeAction?.Invoke();
     }
-
-    private void CloseButton_Click(object sender, RoutedEventArgs e)
-    {
-        BeginClose();
-    }
 }

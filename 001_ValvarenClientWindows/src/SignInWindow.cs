@@ -8,7 +8,7 @@ using System.Windows.Controls.Primitives;
 namespace Valvaren.Client.Windows;
 
 public partial class SignInWindow : Window {
-    public SignInWindow(IEnumerable<string> knownUsernames = null, bool signInAutomatically = false, string preselectedUsername = null, string passportBaseUrl = "https://passport.example") {
+    public SignInWindow(IEnumerable<string> knownUsernames = null, bool signInAutomatically = false, string preselectedUsername = null, string passportBaseUrl = MochaStartupArguments.DefaultPassportBaseUrl) {
         InitializeComponent();
         _passportBaseUrl = passportBaseUrl;
         PassportLogoImage.Source = MochaClientAssetCatalog.TryGetPassportLogoImage() ?? MochaClientAssetCatalog.TryGetPassportSilhouetteImage();

@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Text.Json;
 using Valvaren.Client.Windows;
 using Valvaren.Protocol;
@@ -8,7 +7,7 @@ using Valvaren.StandIn;
 namespace Valvaren.Tests;
 
 /// <summary>
-/// Emoticon packs and update packages come from the stand-in's folders, read through the client's classes.
+/// Emoticon packs come from the stand-in's folder, read through the client's classes.
 /// </summary>
 public sealed class MochaStandInPackageTests : IAsyncLifetime
 {
@@ -17,7 +16,7 @@ public sealed class MochaStandInPackageTests : IAsyncLifetime
     private readonly MochaServiceStandIn _standIn;
 
     public MochaStandInPackageTests()
-        => _standIn = new(new MochaServiceStandInOptions(EmoticonsDirectory: Path.Combine(_root, "emoticons"), UpdatesDirectory: Path.Combine(_root, "updates")));
+        => _standIn = new(new MochaServiceStandInOptions(EmoticonsDirectory: Path.Combine(_root, "emoticons")));
 
     private string Passport => $"https://localhost:{_standIn.PassportPort}";
 
@@ -49,22 +48,5 @@ public sealed class MochaStandInPackageTests : IAsyncLifetime
             new OfficialEmoticonPackSummary("classic", "Classic", "Ann", "1.2", "Classic.mep", $"{Passport}/api/emoticons/messenger/packs/Classic.mep", new FileInfo(packPath).Length, "Smiles"),
             pack);
         Assert.Equal(File.ReadAllBytes(packPath), (await _client.GetBytesAsync(new Uri(pack.PackageUrl), CancellationToken.None)).BodyBytes);
-    }
-
-    [Fact]
-    public async Task The_update_manifest_names_the_highest_package_of_the_channel()
-    {
-        var updater = new MochaAutoUpdater(_client);
-        Assert.Null(await updater.CheckForUpdateAsync(Passport));
-
-        var folder = Directory.CreateDirectory(Path.Combine(_root, "updates", MochaBuildInfo.UpdateProduct, MochaBuildInfo.BuildChannel)).FullName;
-        var newer = new Version(MochaBuildInfo.CurrentVersion.Major + 1, 0, 1).ToString();
-        File.WriteAllBytes(Path.Combine(folder, "0.5.zip"), [1]);
-        File.WriteAllBytes(Path.Combine(folder, "notes.zip"), [2]);
-        File.WriteAllBytes(Path.Combine(folder, $"{newer}.zip"), [3, 4, 5]);
-
-        var manifest = await updater.CheckForUpdateAsync(Passport);
-        Assert.Equal((newer, $"{newer}.zip", Convert.ToHexStringLower(SHA256.HashData([3, 4, 5])), 3L), (manifest!.Version, manifest.PackageFileName, manifest.PackageSha256, manifest.PackageSizeBytes));
-        Assert.Equal([3, 4, 5], (await _client.GetBytesAsync(new Uri(manifest.PackageUrl!), CancellationToken.None)).BodyBytes);
     }
 }

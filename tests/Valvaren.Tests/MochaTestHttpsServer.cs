@@ -11,7 +11,8 @@ namespace Valvaren.Tests;
 internal sealed record MochaTestHttpRequest(string Method, string Path, string? Authorization, string Body);
 
 /// <summary>
-/// Kestrel on loopback with a certificate for localhost and 127.0.0.1, issued from the development root
+/// Kestrel on 127.0.0.1 with a certificate for localhost only, so the client's host reaches the validation
+/// (a name mismatch passes for a loopback host alone); issued from the development root
 /// (stubs/MochaServiceStandIn/mocha-root-ca.key) or self-signed; answers with <see cref="Respond"/>.
 /// </summary>
 internal sealed class MochaTestHttpsServer : IAsyncDisposable
@@ -60,7 +61,6 @@ internal sealed class MochaTestHttpsServer : IAsyncDisposable
         var request = new CertificateRequest("CN=localhost", leafKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var names = new SubjectAlternativeNameBuilder();
         names.AddDnsName("localhost");
-        names.AddIpAddress(IPAddress.Loopback);
         request.CertificateExtensions.Add(names.Build());
         request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
 
