@@ -310,7 +310,7 @@ public partial class MainWindow
 
             manifest ??= await updater.CheckForUpdateAsync(_startup.PassportBaseUrl);
         }
-        catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or System.Security.Authentication.AuthenticationException or IOException)
+        catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or System.Security.Authentication.AuthenticationException or IOException or TaskCanceledException)
         {
             if (!atStart)
             {
