@@ -32,7 +32,7 @@ internal static class MochaEmoticonCatalog
     /// <summary>
     /// Packs shipped with the program; they are listed and can be installed from here.
     /// </summary>
-    internal static string BundledPackRootPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "Assets", "Emoticons");
+    private static readonly string BundledPackRootPath = Path.Combine(AppContext.BaseDirectory, "Assets", "Emoticons");
 
     /// <summary>
     /// Where the active pack key is read from and saved to; tests use options in memory.
@@ -86,7 +86,15 @@ internal static class MochaEmoticonCatalog
     public static string InstallPackFromSource(string packagePath)
     {
         var pack = ReadPack(packagePath);
-        var installedPath = Path.Combine(EnsureAddInRootPath(), Path.GetFileName(packagePath));
+        var fileName = Path.GetFileName(packagePath);
+        // An official download arrives as "<guid>-<file name>" (EmoticonPacksWindow); it is installed
+        // under the file name, so it gets the "file:<file name>" key of its official entry.
+        if (fileName.Length > 33 && fileName[32] == '-' && Guid.TryParseExact(fileName[..32], "N", out _))
+        {
+            fileName = fileName[33..];
+        }
+
+        var installedPath = Path.Combine(EnsureAddInRootPath(), fileName);
         if (!string.Equals(Path.GetFullPath(packagePath), Path.GetFullPath(installedPath), StringComparison.OrdinalIgnoreCase))
         {
             File.Copy(packagePath, installedPath, overwrite: true);
@@ -283,9 +291,6 @@ internal static class MochaEmoticonCatalog
             throw new InvalidDataException("The emoticon pack needs a name and at least one emoticon.");
         }
 
-        var sourceKey = CreateSourceKey(packagePath);
-        var packName = manifest.Name.Trim();
-        var packId = string.IsNullOrWhiteSpace(manifest.Id) ? Path.GetFileNameWithoutExtension(packagePath) : manifest.Id.Trim();
         var definitions = new List<MochaEmoticonDefinition>();
         foreach (var emoticon in manifest.Emoticons)
         {
@@ -303,23 +308,17 @@ internal static class MochaEmoticonCatalog
                 string.IsNullOrWhiteSpace(emoticon.Name) ? emoticon.Token.Trim() : emoticon.Name.Trim(),
                 emoticon.Token.Trim(),
                 emoticon.Emoji ?? string.Empty,
-                emoticon.Image,
-                IsExternalImage: true,
-                imageBytes.ToArray(),
-                $"{sourceKey}/{emoticon.Image}",
-                (emoticon.Aliases ?? []).Where(alias => !string.IsNullOrWhiteSpace(alias)).Select(alias => alias.Trim()).ToList(),
-                emoticon.Keywords ?? [],
-                packId,
-                packName));
+                ImageBytes: imageBytes.ToArray(),
+                Aliases: (emoticon.Aliases ?? []).Where(alias => !string.IsNullOrWhiteSpace(alias)).Select(alias => alias.Trim()).ToList()));
         }
 
         return new MochaEmoticonPackSource(
-            sourceKey,
+            CreateSourceKey(packagePath),
             Path.GetFullPath(packagePath),
-            packId,
+            string.IsNullOrWhiteSpace(manifest.Id) ? Path.GetFileNameWithoutExtension(packagePath) : manifest.Id.Trim(),
             manifest.Author?.Trim() ?? string.Empty,
             manifest.Version?.Trim() ?? string.Empty,
-            new LoadedEmoticonPack(packName, definitions));
+            new LoadedEmoticonPack(manifest.Name.Trim(), definitions));
     }
 
     private sealed record MochaEmoticonPackSource(
@@ -334,7 +333,7 @@ internal static class MochaEmoticonCatalog
 /// <summary>
 /// The ".mep" format: a zip archive with "manifest.json" at its root, for example
 /// {"id":"classic","name":"Classic","author":"Mocha","version":"1.0","emoticons":[{"name":"Smile",
-/// "token":":)","image":"smile.png","emoji":"🙂","aliases":[":-)"],"keywords":["happy"]}]},
+/// "token":":)","image":"smile.png","emoji":"🙂","aliases":[":-)"]}]},
 /// and each emoticon's image as an entry of the archive under the name its "image" gives.
 /// </summary>
 internal sealed record MochaEmoticonPackFile(
@@ -349,8 +348,7 @@ internal sealed record MochaEmoticonPackFileEmoticon(
     string? Token,
     string? Image,
     string? Emoji,
-    IReadOnlyList<string>? Aliases,
-    IReadOnlyList<string>? Keywords);
+    IReadOnlyList<string>? Aliases);
 
 /// <summary>
 /// Record equality compares ImageBytes, Aliases and Keywords by reference, so two definitions whose

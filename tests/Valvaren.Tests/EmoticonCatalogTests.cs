@@ -61,13 +61,17 @@ public sealed class EmoticonCatalogTests : IDisposable
         var state = MochaEmoticonCatalog.GetActiveState();
         Assert.Equal([":-))", ":-)", ":)"], state.TokensByLengthDescending);
         var smile = state.ByToken[":-)"];
-        Assert.Equal(("Smile", "Classic 2", "file:Classic.mep/smile.png"), (smile.Name, smile.SourcePackName, smile.ImageCacheKey));
+        Assert.Equal("Smile", smile.Name);
         Assert.Equal([1, 2, 3], smile.ImageBytes);
 
         // The key is read back from the options on the next reload.
         MochaEmoticonCatalog.ReloadExternalPacks();
         Assert.Equal(3, MochaEmoticonCatalog.GetActiveState().ByToken.Count);
         Assert.Throws<InvalidOperationException>(() => MochaEmoticonCatalog.SetActivePackFromSource(Path.Combine(_root, "Other.mep")));
+
+        // The Emoticons window downloads an official pack to "<guid>-<file name>".
+        MochaEmoticonCatalog.InstallPackFromSource(BuildPack(Path.Combine(_root, "temp", $"{Guid.NewGuid():N}-Official.mep"), "Official"));
+        Assert.Equal(["Classic.mep", "Official.mep"], Directory.GetFiles(MochaEmoticonCatalog.AddInRootPath).Select(Path.GetFileName).Order());
     }
 
     [Fact]

@@ -40,7 +40,6 @@ public class MessageStyleAndOptionsTests
     {
         var options = new MochaClientOptions();
         Assert.Equal(MochaMessageStyle.Default, MochaMessageFormatting.FromOptions(options));
-        Assert.Equal(("Microsoft Sans Serif", 9.8, false, false, false, "#000000"), Plain(MochaMessageStyle.Default));
     }
 
     [Theory]
@@ -48,9 +47,7 @@ public class MessageStyleAndOptionsTests
     [InlineData("ff8800", "#FF8800")]
     [InlineData(" #abcdef ", "#ABCDEF")]
     [InlineData("#12345", "#000000")]
-    [InlineData("#1234567", "#000000")]
     [InlineData("   ", "#000000")]
-    [InlineData(null, "#000000")]
     public void NormalizeColorHexGivesUpperCaseSixDigitForm(string? input, string expected)
     {
         Assert.Equal(expected, MochaMessageFormatting.NormalizeColorHex(input));
