@@ -24,7 +24,13 @@ internal static class MochaWindowsSoundEvents
     /// <summary>
     /// Null or blank means no sound.
     /// </summary>
-    public static string? ResolveSoundPath(MochaToastKind kind) => ResolveEventSoundPath($"Mocha{kind}");
+    public static string? ResolveSoundPath(MochaToastKind kind)
+    {
+        var soundEvent = Events.First(candidate => candidate.EventName == $"Mocha{kind}");
+        using var currentKey = Registry.CurrentUser.OpenSubKey($@"{AppKeyPath}\{soundEvent.EventName}\.Current");
+        // A registered empty value means the user chose "(None)", so no sound plays.
+        return currentKey?.GetValue(string.Empty) as string ?? MochaClientAssetCatalog.TryGetSoundAssetPath(soundEvent.DefaultFileName);
+    }
 
     public static void OpenWindowsSoundControlPanel(Window owner)
     {
@@ -54,19 +60,6 @@ internal static class MochaWindowsSoundEvents
         {
             MessageBox.Show(owner, $"Mocha Messenger could not open the Windows sound settings.\r\n\r\n{ex.Message}", "Mocha Messenger", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
-    }
-
-    private static string? ResolveEventSoundPath(string eventName)
-    {
-        using var currentKey = Registry.CurrentUser.OpenSubKey($@"{AppKeyPath}\{eventName}\.Current");
-        // A registered empty value means the user chose "(None)", so no sound plays.
-        if (currentKey?.GetValue(string.Empty) is string registeredPath)
-        {
-            return registeredPath;
-        }
-
-        var soundEvent = Events.First(candidate => candidate.EventName == eventName);
-        return MochaClientAssetCatalog.TryGetSoundAssetPath(soundEvent.DefaultFileName);
     }
 
     private sealed record MochaSoundEvent(string EventName, string Label, string DefaultFileName);

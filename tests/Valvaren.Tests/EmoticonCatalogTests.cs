@@ -64,9 +64,10 @@ public sealed class EmoticonCatalogTests : IDisposable
         Assert.Equal("Smile", smile.Name);
         Assert.Equal([1, 2, 3], smile.ImageBytes);
 
-        // The key is read back from the options on the next reload.
+        // Each reload takes the key from the options again.
+        _options.ActiveEmoticonPackSourceKey = string.Empty;
         MochaEmoticonCatalog.ReloadExternalPacks();
-        Assert.Equal(3, MochaEmoticonCatalog.GetActiveState().ByToken.Count);
+        Assert.Empty(MochaEmoticonCatalog.GetActiveState().ByToken);
         Assert.Throws<InvalidOperationException>(() => MochaEmoticonCatalog.SetActivePackFromSource(Path.Combine(_root, "Other.mep")));
 
         // The Emoticons window downloads an official pack to "<guid>-<file name>".
@@ -87,6 +88,7 @@ public sealed class EmoticonCatalogTests : IDisposable
         Assert.Throws<InvalidDataException>(() => MochaEmoticonCatalog.InstallPackFromSource(BuildPack(Path.Combine(_root, "d", "Pack.mep"), "No token", """,{"image":"smile.png"}""")));
         Assert.Throws<InvalidDataException>(() => MochaEmoticonCatalog.InstallPackFromSource(BuildPack(Path.Combine(_root, "e", "Pack.mep"), " ")));
 
+        MochaEmoticonCatalog.ReloadExternalPacks();
         Assert.Equal(["Good"], MochaEmoticonCatalog.GetActiveState().LoadedPackNames);
     }
 
