@@ -269,6 +269,22 @@ public partial class MainWindow
         window.Show();
     }
 
+    /// <summary>
+    /// A .mep pack opened through its file association is installed and shown in the Emoticons window.
+    /// </summary>
+    private void InstallOpenedEmoticonPack(string packagePath)
+    {
+        try
+        {
+            MochaEmoticonCatalog.InstallPackFromSource(packagePath);
+            EmoticonsMenuItem_Click(this, new RoutedEventArgs());
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, $"The emoticon pack could not be installed.\r\n\r\n{ex.Message}", "Mocha Messenger", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+    }
+
     private void AddInsMenuItem_Click(object sender, RoutedEventArgs e) => new AddInsWindow { Owner = this }.Show();
 
     private void AboutMenuItem_Click(object sender, RoutedEventArgs e) => new AboutWindow { Owner = this }.ShowDialog();

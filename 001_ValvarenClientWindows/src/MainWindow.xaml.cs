@@ -83,6 +83,11 @@ public partial class MainWindow : Window
             return;
         }
 
+        if (_startup.OpenedFilePath is { } openedFilePath)
+        {
+            InstallOpenedEmoticonPack(openedFilePath);
+        }
+
         await SignInAsync(allowAutomatic: true);
     }
 

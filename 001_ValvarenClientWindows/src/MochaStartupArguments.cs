@@ -2,9 +2,10 @@ namespace Valvaren.Client.Windows;
 
 /// <summary>
 /// The service addresses from the command line: <c>--passport &lt;https base&gt;</c> and
-/// <c>--server &lt;host:port&gt;</c>. The server defaults to the Passport host on port 1863.
+/// <c>--server &lt;host:port&gt;</c>. The server defaults to the Passport host on port 1863. A lone
+/// argument is a file the program was opened with, such as an associated .mep pack.
 /// </summary>
-internal sealed record MochaStartupArguments(string PassportBaseUrl, string ServerHost, int ServerPort)
+internal sealed record MochaStartupArguments(string PassportBaseUrl, string ServerHost, int ServerPort, string? OpenedFilePath = null)
 {
     public const string DefaultPassportBaseUrl = "https://passport.example";
     public const int DefaultServerPort = 1863;
@@ -13,15 +14,20 @@ internal sealed record MochaStartupArguments(string PassportBaseUrl, string Serv
     {
         var passport = DefaultPassportBaseUrl;
         string? server = null;
-        for (var index = 0; index < args.Count - 1; index++)
+        string? openedFilePath = null;
+        for (var index = 0; index < args.Count; index++)
         {
-            if (string.Equals(args[index], "--passport", StringComparison.OrdinalIgnoreCase))
+            if (index < args.Count - 1 && string.Equals(args[index], "--passport", StringComparison.OrdinalIgnoreCase))
             {
                 passport = args[++index].Trim().TrimEnd('/');
             }
-            else if (string.Equals(args[index], "--server", StringComparison.OrdinalIgnoreCase))
+            else if (index < args.Count - 1 && string.Equals(args[index], "--server", StringComparison.OrdinalIgnoreCase))
             {
                 server = args[++index].Trim();
+            }
+            else if (!args[index].StartsWith("--", StringComparison.Ordinal))
+            {
+                openedFilePath = args[index];
             }
         }
 
@@ -32,7 +38,7 @@ internal sealed record MochaStartupArguments(string PassportBaseUrl, string Serv
 
         if (string.IsNullOrWhiteSpace(server))
         {
-            return new MochaStartupArguments(passport, passportUri.Host, DefaultServerPort);
+            return new MochaStartupArguments(passport, passportUri.Host, DefaultServerPort, openedFilePath);
         }
 
         // The port is whatever follows the last colon, so "[::1]:1863" works too; without one the
@@ -40,7 +46,7 @@ internal sealed record MochaStartupArguments(string PassportBaseUrl, string Serv
         var colon = server.LastIndexOf(':');
         if (colon < 0 || server.EndsWith(']'))
         {
-            return new MochaStartupArguments(passport, server.Trim('[', ']'), DefaultServerPort);
+            return new MochaStartupArguments(passport, server.Trim('[', ']'), DefaultServerPort, openedFilePath);
         }
 
         if (!int.TryParse(server[(colon + 1)..], out var port) || port is < 1 or > 65535)
@@ -48,6 +54,6 @@ internal sealed record MochaStartupArguments(string PassportBaseUrl, string Serv
             throw new ArgumentException($"--server needs host:port, not '{server}'.");
         }
 
-        return new MochaStartupArguments(passport, server[..colon].Trim('[', ']'), port);
+        return new MochaStartupArguments(passport, server[..colon].Trim('[', ']'), port, openedFilePath);
     }
 }

@@ -10,8 +10,8 @@ public class StartTests
     public void StartupArgumentsDefaultToThePassportHostAndRefuseBadAddresses()
     {
         Assert.Equal(new MochaStartupArguments("https://passport.example", "passport.example", 1863), MochaStartupArguments.Parse([]));
-        Assert.Equal(new MochaStartupArguments("https://127.0.0.1:5001", "localhost", 9000),
-            MochaStartupArguments.Parse(["--passport", "https://127.0.0.1:5001/", "--server", "localhost:9000"]));
+        Assert.Equal(new MochaStartupArguments("https://localhost:5001", "localhost", 9000, @"C:\Packs\Aqua.mep"),
+            MochaStartupArguments.Parse(["--passport", "https://localhost:5001/", @"C:\Packs\Aqua.mep", "--server", "localhost:9000"]));
         Assert.Equal(("::1", 1863), (MochaStartupArguments.Parse(["--server", "[::1]"]).ServerHost, MochaStartupArguments.Parse(["--server", "[::1]"]).ServerPort));
         Assert.Equal("::1", MochaStartupArguments.Parse(["--server", "[::1]:1864"]).ServerHost);
         Assert.Throws<ArgumentException>(() => MochaStartupArguments.Parse(["--passport", "http://passport.example"]));
