@@ -50,7 +50,8 @@ public partial class ChatWindow
         // method goes straight to the TCP path and udpFailureMessage stays null.
         if (_sb.TryGetStoredSessionAuthentication(out var storedSessionId, out var challenge, out var proof))
         {
-            var udpRelay = new MochaUdpMediaRelayConnection();
+            var udpRelay = new MochaUdpMediaRelayConnection(_latestMediaUdpByChannel.GetValueOrDefault(normalizedChannel));
+            _latestMediaUdpByChannel[normalizedChannel] = udpRelay;
             if (string.Equals(normalizedChannel, "audio", StringComparison.OrdinalIgnoreCase))
             {
                 // Handlers are attached before connecting so that no packet arriving during
@@ -566,6 +567,13 @@ public partial class ChatWindow
 
         try
         {
+            await WaitForRemoteParticipantAsync();
+            // An invite canceled while the contact was invited again is not sent.
+            if (_pendingOutgoingMediaInvite?.InviteId != inviteId)
+            {
+                return;
+            }
+
             // The video fields are sent as null for voice-only invites, so the peer can tell the
             // two modes apart.
             await SendConversationPayloadAsync(new

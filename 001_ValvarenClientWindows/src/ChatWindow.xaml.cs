@@ -158,6 +158,12 @@ public partial class ChatWindow
         {
             AddInfoTranscriptLine($"{displayName} has left the conversation.");
         }
+        else
+        {
+            // The next send invites the contact of a one-to-one conversation again and waits.
+            _remoteParticipantReady = new(TaskCreationOptions.RunContinuationsAsynchronously);
+            _reinviteContact = true;
+        }
     }
 
     /// <summary>
@@ -730,6 +736,8 @@ public partial class ChatWindow
         }
 
         ApplyMessageStyleToComposer();
+        // Rebuilds the rows, so their emoticon images take the new size as well.
+        TranscriptListBox.Items.Refresh();
     }
 
     /// <summary>

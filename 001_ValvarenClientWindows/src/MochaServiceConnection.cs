@@ -20,11 +20,12 @@ internal sealed class MochaServiceConnection
     private readonly SemaphoreSlim _writeLock = new(1, 1);
     private readonly MochaPendingWriteQueue _writes = new();
     private readonly List<(string UserId, string Username, string DisplayName)> _participantsOnJoin = [];
-    private Action<string, string, string>? _participantJoined;
+    private Action<string, string, string, bool>? _participantJoined;
     private Action<string>? _participantLeft;
     private Action<string, string>? _conversationPayloadReceived;
     private readonly object _heldGate = new();
-    private readonly Dictionary<string, List<Command>?> _heldUntilSubscribed = new() { ["JOI"] = [], ["BYE"] = [], ["MSG"] = [] };
+    private readonly Dictionary<string, List<Command>> _heldUntilSubscribed = new() { ["JOI"] = [], ["BYE"] = [], ["MSG"] = [] };
+    private readonly HashSet<string> _subscribedConversationCommands = [];
     private volatile bool _receiveEnded;
     private TcpClient? _client;
     private Stream? _stream;
@@ -39,6 +40,8 @@ internal sealed class MochaServiceConnection
 
     public string? UserId { get; private set; }
 
+    public string? Username { get; private set; }
+
     public int PendingWriteCount => _writes.Count;
 
     public bool HasStoredSessionAuthentication => UserId is not null && _sessionId is not null && _mediaTicket is not null;
@@ -52,9 +55,11 @@ internal sealed class MochaServiceConnection
     /// <summary>
     /// A handler added after the join first hears of the participants that were already there.
     /// Joins, leaves and payloads that arrive before the first handler of their event is added
-    /// are held and replayed to it, so the window opened after a join misses none of them.
+    /// are held and replayed to each handler added, so neither the window opened after a join nor
+    /// the main window that subscribes after it misses any of them. The last argument is true for
+    /// a participant who was there before the handler was added, replayed rather than joining now.
     /// </summary>
-    public event Action<string, string, string>? ParticipantJoined
+    public event Action<string, string, string, bool>? ParticipantJoined
     {
         add
         {
@@ -62,7 +67,7 @@ internal sealed class MochaServiceConnection
             {
                 foreach (var (userId, username, displayName) in _participantsOnJoin.ToArray())
                 {
-                    value?.Invoke(userId, username, displayName);
+                    value?.Invoke(userId, username, displayName, true);
                 }
 
                 AddConversationHandler(ref _participantJoined, value, "JOI");
@@ -112,7 +117,8 @@ internal sealed class MochaServiceConnection
     {
         var reply = await RequestOrThrowAsync("USR", sessionToken);
         UserId = reply.Args[1];
-        return new PassportSessionClaims(UserId, Decode(reply.Args[2]), Decode(reply.Args[3]));
+        Username = Decode(reply.Args[2]);
+        return new PassportSessionClaims(UserId, Username, Decode(reply.Args[3]));
     }
 
     public Task SetPresenceAsync(string statusCode) => RequestOrThrowAsync("CHG", statusCode);
@@ -212,6 +218,7 @@ internal sealed class MochaServiceConnection
             await switchboard.ConnectAsync(ConnectedHost!, ConnectedPort);
             var reply = await switchboard.RequestOrThrowAsync("ANS", UserId!, sessionId, ticket);
             switchboard.UserId = UserId;
+            switchboard.Username = Username;
             switchboard._sessionId = sessionId;
             switchboard._mediaTicket = reply.Args[1];
             return switchboard;
@@ -316,9 +323,9 @@ internal sealed class MochaServiceConnection
             case "JOI" or "BYE" or "MSG":
                 lock (_heldGate)
                 {
-                    if (_heldUntilSubscribed[command.Cmd] is { } held)
+                    if (!_subscribedConversationCommands.Contains(command.Cmd))
                     {
-                        held.Add(command);
+                        _heldUntilSubscribed[command.Cmd].Add(command);
                     }
                     else
                     {
@@ -345,20 +352,22 @@ internal sealed class MochaServiceConnection
     {
         lock (_heldGate)
         {
-            handlers = (T?)Delegate.Combine(handlers, handler);
-            var held = _heldUntilSubscribed[cmd] ?? [];
-            _heldUntilSubscribed[cmd] = null;
-            held.ForEach(DispatchConversation);
+            // The new handler alone hears what was held, before it joins the others.
+            var others = handlers;
+            handlers = handler;
+            _heldUntilSubscribed[cmd].ForEach(held => DispatchConversation(held, replayed: true));
+            handlers = (T?)Delegate.Combine(others, handler);
+            _subscribedConversationCommands.Add(cmd);
         }
     }
 
-    private void DispatchConversation(Command command)
+    private void DispatchConversation(Command command, bool replayed = false)
     {
         var args = command.Args;
         switch (command.Cmd)
         {
             case "JOI":
-                _participantJoined?.Invoke(args[0], Decode(args[1]), Decode(args[2]));
+                _participantJoined?.Invoke(args[0], Decode(args[1]), Decode(args[2]), replayed);
                 break;
             case "BYE":
                 _participantLeft?.Invoke(args[0]);

@@ -17,6 +17,13 @@ internal sealed class MochaUdpMediaRelayConnection
     private int _lastSequenceNumber;
     private volatile bool _closed;
 
+    /// <summary>
+    /// A connection that replaces a dropped one of its channel goes on with that one's sequence
+    /// numbers, since the other side drops anything below the number it expects.
+    /// </summary>
+    public MochaUdpMediaRelayConnection(MochaUdpMediaRelayConnection? replaced = null)
+        => _lastSequenceNumber = replaced?._lastSequenceNumber ?? 0;
+
     public int PendingWriteCount => _writes.Count;
 
     public event Action<MochaUdpReceivedMediaPacket>? MediaPacketReceived;

@@ -62,10 +62,11 @@ public sealed class MochaServiceConnectionTests : IAsyncLifetime
         var invitation = await invited;
         Assert.Equal((annClaims.UserId, "Ann A"), (invitation.FromUserId, invitation.FromDisplayName));
 
-        var joined = Expect<(string, string)>(handler => annSb.ParticipantJoined += (id, _, name) => handler((id, name)));
+        Assert.Equal("ann@example.test", annSb.Username);
+        var joined = Expect<(string, string)>(handler => annSb.ParticipantJoined += (id, _, name, _) => handler((id, name)));
         var bobSb = Track(await bob.JoinConversationAsync(invitation));
         Assert.Equal((bobClaims.UserId, "Bob B"), await joined);
-        var alreadyThere = Expect<string>(handler => bobSb.ParticipantJoined += (id, _, _) => handler(id));
+        var alreadyThere = Expect<string>(handler => bobSb.ParticipantJoined += (id, _, _, _) => handler(id));
         Assert.Equal(annClaims.UserId, await alreadyThere);
         // A ticket is good for one join.
         await Assert.ThrowsAsync<InvalidOperationException>(() => bob.JoinConversationAsync(invitation));
@@ -187,7 +188,10 @@ public sealed class MochaServiceConnectionTests : IAsyncLifetime
         await annSb.InviteAsync("BOB@example.test");
         await bobSb.InviteAsync(annSb.UserId!);
         var received = Expect<(string, string)>(handler => bobSb.ConversationPayloadReceived += (id, json) => handler((id, json)));
+        // The main window subscribes after the conversation window and hears it too.
+        var receivedByMainWindow = Expect<(string, string)>(handler => bobSb.ConversationPayloadReceived += (id, json) => handler((id, json)));
         Assert.Equal((annSb.UserId, "{\"kind\":\"typing\"}"), await received);
+        Assert.Equal((annSb.UserId, "{\"kind\":\"typing\"}"), await receivedByMainWindow);
         await Assert.ThrowsAsync<InvalidOperationException>(() => annSb.InviteAsync("nobody@example.test"));
 
         // A request after the service has gone fails instead of waiting for an answer for ever.
@@ -195,6 +199,74 @@ public sealed class MochaServiceConnectionTests : IAsyncLifetime
         await _standIn.StopAsync();
         await disconnected;
         await Assert.ThrowsAsync<IOException>(() => bobSb.InviteAsync(annSb.UserId!).WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
+    public async Task Participants_already_there_are_told_apart_from_those_who_join_later()
+    {
+        var (annSb, bobSb) = await StartConversationAsync();
+        var (cat, catClaims) = await SignInAsync("cat@example.test", "Cat C");
+        // Bob's join has reached Ann once her next answer has, and is held for her window.
+        await annSb.InviteAsync(bobSb.UserId!);
+        var annHeard = new List<(string, bool)>();
+        var bobHeard = new List<(string, bool)>();
+        annSb.ParticipantJoined += (id, _, _, alreadyThere) => annHeard.Add((id, alreadyThere));
+        bobSb.ParticipantJoined += (id, _, _, alreadyThere) => bobHeard.Add((id, alreadyThere));
+        Assert.Equal([(bobSb.UserId!, true)], annHeard);
+        Assert.Equal([(annSb.UserId!, true)], bobHeard);
+
+        var invited = Expect<MochaConversationInvitation>(handler => cat.ConversationInvited += handler);
+        var catJoined = Expect<bool>(handler => annSb.ParticipantJoined += (id, _, _, alreadyThere) =>
+        {
+            if (id == catClaims.UserId)
+            {
+                handler(alreadyThere);
+            }
+        });
+        await annSb.InviteAsync(catClaims.UserId);
+        Track(await cat.JoinConversationAsync(await invited));
+        Assert.False(await catJoined);
+    }
+
+    [Fact]
+    public async Task A_relay_connection_that_replaces_a_dropped_one_goes_on_with_its_sequence_numbers()
+    {
+        var (annSb, bobSb) = await StartConversationAsync();
+        var bobAudio = new MochaUdpMediaRelayConnection();
+        var dropped = new MochaUdpMediaRelayConnection();
+        MochaUdpMediaRelayConnection? replacement = null;
+        async Task ConnectAsync(MochaUdpMediaRelayConnection relay, MochaServiceConnection sb)
+        {
+            Assert.True(sb.TryGetStoredSessionAuthentication(out var sessionId, out var challenge, out var proof));
+            await relay.ConnectAndAuthenticateAsync(sb.ConnectedHost!, sb.ConnectedPort, sessionId, challenge, proof, "audio");
+            relay.FlushPending();
+        }
+
+        try
+        {
+            await ConnectAsync(bobAudio, bobSb);
+            await ConnectAsync(dropped, annSb);
+            await dropped.SendPayloadAsync("AUD", [1]);
+            await dropped.SendPayloadAsync("AUD", [2]);
+            dropped.Close();
+            replacement = new MochaUdpMediaRelayConnection(dropped);
+            await ConnectAsync(replacement, annSb);
+            var received = Expect<int>(handler => bobAudio.MediaPacketReceived += packet =>
+            {
+                if (packet.Payload[0] == 3)
+                {
+                    handler(packet.SequenceNumber);
+                }
+            });
+            await replacement.SendPayloadAsync("AUD", [3]);
+            Assert.Equal(3, await received);
+        }
+        finally
+        {
+            bobAudio.Close();
+            dropped.Close();
+            replacement?.Close();
+        }
     }
 
     [Fact]
