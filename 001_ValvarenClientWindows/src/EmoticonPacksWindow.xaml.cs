@@ -379,7 +379,7 @@ public partial class EmoticonPacksWindow : Window
 
     private void PromptForFileAssociationIfNeeded()
     {
-        var options = MochaClientOptionsStore.Load();
+        var options = MochaEmoticonCatalog.LoadOptions();
         // The prompt is skipped if it was already answered, or if the association already exists.
         if (options.HasPromptedForMepAssociation ||
             MochaEmoticonPackAssociation.IsAssociated())
@@ -401,7 +401,7 @@ public partial class EmoticonPacksWindow : Window
             if (MochaEmoticonPackAssociation.TryAssociateCurrentUser(out var error))
             {
                 options.HasPromptedForMepAssociation = true;
-                MochaClientOptionsStore.Save(options);
+                MochaEmoticonCatalog.SaveOptions(options);
                 StatusTextBlock.Text = "Mocha Messenger now opens .mep emoticon packs.";
             }
             else
@@ -417,7 +417,7 @@ public partial class EmoticonPacksWindow : Window
         else
         {
             options.HasPromptedForMepAssociation = true;
-            MochaClientOptionsStore.Save(options);
+            MochaEmoticonCatalog.SaveOptions(options);
         }
     }
 

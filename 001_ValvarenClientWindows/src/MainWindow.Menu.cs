@@ -95,7 +95,7 @@ public partial class MainWindow
             _trayIcon.DoubleClick += (_, _) => ShowFromTray();
         }
 
-        using var tray = MochaClientAssetCatalog.TryLoadTrayBaseBitmap(16) ?? new Drawing.Bitmap(16, 16);
+        using var tray = MochaClientAssetCatalog.TryLoadTrayBaseBitmap(16) ?? new Drawing.Bitmap(Drawing.SystemIcons.Application.ToBitmap(), 16, 16);
         using (var status = MochaClientAssetCatalog.TryLoadStatusBitmap(_myStatus, IsSignedIn, false, 9))
         {
             if (status is not null)
@@ -120,7 +120,7 @@ public partial class MainWindow
             using var key = Registry.CurrentUser.CreateSubKey(RunKeyPath);
             if (_options.RunWhenWindowsStarts && Environment.ProcessPath is { } executable)
             {
-                key.SetValue(RunValueName, $"\"{executable}\" --passport {_startup.PassportBaseUrl} --server {_startup.ServerHost}:{_startup.ServerPort}");
+                key.SetValue(RunValueName, $"\"{executable}\" {_startup.ServiceArguments}");
             }
             else
             {
@@ -205,7 +205,7 @@ public partial class MainWindow
             return;
         }
 
-        ApplySavedOptions(window.SavedOptions);
+        ApplySavedOptions(window.OriginalOptions, window.SavedOptions);
         foreach (var contact in _contacts)
         {
             contact.IsBlocked = _options.BlockedContactIds.Contains(contact.UserId, StringComparer.OrdinalIgnoreCase);
@@ -233,16 +233,21 @@ public partial class MainWindow
 
     private void AudioVideoSetupMenuItem_Click(object sender, RoutedEventArgs e)
     {
-        var wizard = new AudioVideoTuningWizardWindow(_options) { Owner = this };
+        var opened = MochaClientOptions.Sanitize(_options);
+        var wizard = new AudioVideoTuningWizardWindow(opened) { Owner = this };
         if (wizard.ShowDialog() == true)
         {
-            ApplySavedOptions(wizard.SavedOptions);
+            ApplySavedOptions(opened, wizard.SavedOptions);
         }
     }
 
-    private void ApplySavedOptions(MochaClientOptions saved)
+    /// <summary>
+    /// Only what the dialog changed is taken, so alerts and sign-in values recorded while it was
+    /// open are kept.
+    /// </summary>
+    private void ApplySavedOptions(MochaClientOptions opened, MochaClientOptions saved)
     {
-        _options = saved;
+        _options.MergeChanges(opened, saved);
         SaveOptions();
         foreach (var conversation in _conversations)
         {
@@ -260,12 +265,11 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// The emoticon window saves its own copy of the options, so they are reloaded when it closes.
+    /// The emoticon window saves through the catalog's options, which are this window's.
     /// </summary>
     private void EmoticonsMenuItem_Click(object sender, RoutedEventArgs e)
     {
         var window = new EmoticonPacksWindow(_startup.PassportBaseUrl, _passportClient) { Owner = this };
-        window.Closed += (_, _) => _options = MochaClientOptionsStore.Load();
         window.Show();
     }
 
@@ -304,14 +308,15 @@ public partial class MainWindow
     private async void CheckForUpdatesMenuItem_Click(object sender, RoutedEventArgs e) => await CheckForUpdatesAsync(atStart: false);
 
     /// <summary>
-    /// At the start: the last update's failure, then a deferred update, then the feed. Returns false
-    /// when the program is shutting down for an update.
+    /// At the start: the last update's failure, then a deferred update (installed without asking
+    /// again), then the feed. Returns false when the program is shutting down for an update.
     /// </summary>
     private async Task<bool> CheckForUpdatesAsync(bool atStart)
     {
         var updater = new MochaAutoUpdater(new MochaHttpsJsonClient(_mochaRootCa, null, CreateProxy()));
         var applicationDirectory = AppContext.BaseDirectory;
         UpdateManifestResponse? manifest = null;
+        var deferred = false;
         try
         {
             if (atStart)
@@ -322,6 +327,7 @@ public partial class MainWindow
                 }
 
                 manifest = await updater.ConsumeDeferredUpdateAsync(applicationDirectory);
+                deferred = manifest is not null;
             }
 
             manifest ??= await updater.CheckForUpdateAsync(_startup.PassportBaseUrl);
@@ -350,7 +356,7 @@ public partial class MainWindow
         var prompt = new UpdatePromptWindow(MochaBuildInfo.VersionDisplay, manifest.Version!, category, manifest.Notes ?? string.Empty, manifest.Mandatory, manifest.LegalNotice ?? string.Empty, manifest.EulaText ?? string.Empty, manifest.PrivacyPolicyText ?? string.Empty) { Owner = this };
         IsEnabled = false;
         prompt.Show();
-        var action = MochaUpdateRules.Decide(await prompt.WaitForDecisionAsync(), manifest.Mandatory);
+        var action = deferred ? MochaUpdateAction.Install : MochaUpdateRules.Decide(await prompt.WaitForDecisionAsync(), manifest.Mandatory);
         if (action == MochaUpdateAction.Defer)
         {
             await updater.SaveDeferredUpdateAsync(manifest, applicationDirectory);

@@ -44,11 +44,13 @@ internal sealed record MochaRawVideoFrame(int Width, int Height, int Stride, byt
 public partial class MainWindow : Window
 {
     private static readonly JsonSerializerOptions WebJsonOptions = new(JsonSerializerDefaults.Web);
+    // As long as ChatWindow keeps an incoming call invitation open (its IncomingMediaInviteToastTimeout).
+    private static readonly TimeSpan CallToastLifetime = TimeSpan.FromSeconds(30);
     private readonly MochaStartupArguments _startup;
     private readonly X509Certificate2 _mochaRootCa = MochaClientCertificates.LoadEmbeddedRootCertificate();
     private readonly ObservableCollection<RosterEntry> _contacts = [];
     private readonly List<OpenConversation> _conversations = [];
-    private MochaClientOptions _options;
+    private readonly MochaClientOptions _options;
     private MochaHttpsJsonClient? _passportClient;
     private MochaServiceConnection? _notification;
     private PassportSessionClaims? _me;
@@ -63,6 +65,8 @@ public partial class MainWindow : Window
         InitializeComponent();
         _startup = startup;
         _options = options;
+        MochaEmoticonCatalog.LoadOptions = () => _options;
+        MochaEmoticonPackAssociation.ServiceArguments = startup.ServiceArguments;
         ContactsList.ItemsSource = _contacts;
         Icon = MochaClientAssetCatalog.TryGetApplicationIconImage();
         Loaded += async (_, _) => await StartAsync();
@@ -73,8 +77,15 @@ public partial class MainWindow : Window
 
     private Uri PassportUri(string path) => new($"{_startup.PassportBaseUrl}/{path}");
 
-    private string DescribeFailure(Exception ex) =>
-        MochaNetworkExceptionFormatter.DescribeConnectionFailure(ex, "Mocha Messenger Service", _startup.ServerHost, _startup.ServerPort);
+    /// <summary>
+    /// The service's refusals of an unknown address or an offline contact are told as such.
+    /// </summary>
+    private string DescribeFailure(Exception ex) => ex.Message switch
+    {
+        var message when message.EndsWith(": UNKNOWN_USER.", StringComparison.Ordinal) => "That address is not a Mocha Messenger user.",
+        var message when message.EndsWith(": OFFLINE.", StringComparison.Ordinal) => "That contact is not online.",
+        _ => MochaNetworkExceptionFormatter.DescribeConnectionFailure(ex, "Mocha Messenger Service", _startup.ServerHost, _startup.ServerPort)
+    };
 
     private async Task StartAsync()
     {
@@ -147,6 +158,7 @@ public partial class MainWindow : Window
             });
             await notification.ConnectAsync(_startup.ServerHost, _startup.ServerPort);
             _me = await notification.SignInAsync(login.SessionToken);
+            var ownProfile = _options.TakeProfileFor(_me.Username, _me.DisplayName);
             if (string.IsNullOrWhiteSpace(_options.DisplayName))
             {
                 _options.DisplayName = _me.DisplayName;
@@ -163,7 +175,11 @@ public partial class MainWindow : Window
             await SetPresenceAsync("NLN");
             try
             {
-                await PublishProfileAsync();
+                if (ownProfile)
+                {
+                    await PublishProfileAsync();
+                }
+
                 await ShowServiceStatusAsync();
                 await ShowLegalNoticesAsync();
             }
@@ -176,7 +192,10 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             notification?.Close();
-            SignOut(DescribeFailure(ex));
+            // Before the notification connection exists, only Passport was asked.
+            SignOut(notification is null
+                ? MochaNetworkExceptionFormatter.DescribeConnectionFailure(ex, "Mocha Passport", new Uri(_startup.PassportBaseUrl))
+                : DescribeFailure(ex));
         }
         finally
         {
@@ -245,7 +264,7 @@ public partial class MainWindow : Window
         SignedInNameText.Text = $"{_options.DisplayName} ({_me!.Username})";
         SignedOutPanel.Visibility = Visibility.Collapsed;
         ContactsList.Visibility = Visibility.Visible;
-        foreach (var item in new MenuItem[] { SignOutMenuItem, SaveContactListMenuItem, ImportContactListMenuItem, AddContactMenuItem, SendMessageMenuItem })
+        foreach (var item in new MenuItem[] { SignOutMenuItem, SaveContactListMenuItem, ImportContactListMenuItem, AddContactMenuItem, SendMessageMenuItem, ServiceStatusMenuItem })
         {
             item.IsEnabled = true;
         }
@@ -261,7 +280,7 @@ public partial class MainWindow : Window
         SignedOutPanel.Visibility = Visibility.Visible;
         SignInButton.IsEnabled = !_isSigningIn;
         ContactsList.Visibility = Visibility.Collapsed;
-        foreach (var item in new MenuItem[] { SignOutMenuItem, SaveContactListMenuItem, ImportContactListMenuItem, AddContactMenuItem, SendMessageMenuItem })
+        foreach (var item in new MenuItem[] { SignOutMenuItem, SaveContactListMenuItem, ImportContactListMenuItem, AddContactMenuItem, SendMessageMenuItem, ServiceStatusMenuItem })
         {
             item.IsEnabled = false;
         }
@@ -333,23 +352,24 @@ public partial class MainWindow : Window
     private void OnContactAddedMe(ContactListEntry contact)
     {
         var name = string.IsNullOrWhiteSpace(contact.DisplayName) ? contact.Username : contact.DisplayName;
-        Alert(MochaToastKind.Alert, "invite", name, $"{name} ({contact.Username}) has added you to their contact list.", _options.AlertWhenOthersAddMe);
+        Alert(MochaToastKind.Alert, "invite", name, $"{name} ({contact.Username}) has added you to their contact list.", _options.AlertWhenOthersAddMe, title: "Added to a contact list");
     }
 
     /// <summary>
-    /// Every alert is kept in the history; the option decides whether its toast shows.
+    /// Every alert is kept in the history (titled with its text unless given a title); the option
+    /// decides whether its toast shows.
     /// </summary>
-    private void Alert(MochaToastKind kind, string historyKind, string senderLabel, string text, bool showToast, Action? openAction = null, IReadOnlyList<MochaToastAction>? actions = null)
+    private void Alert(MochaToastKind kind, string historyKind, string senderLabel, string text, bool showToast, Action? openAction = null, IReadOnlyList<MochaToastAction>? actions = null, string? title = null, TimeSpan? autoCloseInterval = null)
     {
         _options.AlertHistory.Insert(0, new MochaAlertHistoryEntry(
             Guid.NewGuid().ToString("N"),
             historyKind,
             senderLabel,
-            text,
+            title ?? text,
             text,
             DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
         SaveOptions();
-        MochaToastService.Show(kind, text, _options.PlaySoundOnActivity, showToast, openAction, actions);
+        MochaToastService.Show(kind, text, _options.PlaySoundOnActivity, showToast, openAction, actions, autoCloseInterval);
     }
 
     private void SaveOptions()
@@ -523,7 +543,7 @@ public partial class MainWindow : Window
             return false;
         }
 
-        Alert(MochaToastKind.Alert, "invite", senderLabel, promptText, true, null, [new MochaToastAction("Accept", accept), new MochaToastAction("Decline", decline)]);
+        Alert(MochaToastKind.Alert, "invite", senderLabel, promptText, true, null, [new MochaToastAction("Accept", accept), new MochaToastAction("Decline", decline)], autoCloseInterval: CallToastLifetime);
         return true;
     }
 

@@ -67,6 +67,11 @@ public sealed class MochaClientOptions
         return $"Mocha Messenger is currently connected using {ProxyType} at {ProxyServer}:{ProxyPort}.";
     }
 
+    /// <summary>
+    /// The account that the display name, personal message and social handles belong to.
+    /// </summary>
+    public string ProfileUsername { get; set; } = string.Empty;
+
     public string DisplayName { get; set; } = string.Empty;
 
     public string PersonalMessage { get; set; } = string.Empty;
@@ -202,6 +207,7 @@ public sealed class MochaClientOptions
     {
         return new MochaClientOptions
         {
+            ProfileUsername = ProfileUsername,
             DisplayName = DisplayName,
             PersonalMessage = PersonalMessage,
             MessageFontDescription = MessageFontDescription,
@@ -276,6 +282,39 @@ public sealed class MochaClientOptions
                     StringComparer.OrdinalIgnoreCase),
             AlertHistory = (AlertHistory ?? []).ToList()
         };
+    }
+
+    /// <summary>
+    /// At sign-in: another account than the profile's starts from the service's display name with no
+    /// personal message or handles, so it never publishes the other account's. False then, as the
+    /// account has no values of its own here to publish.
+    /// </summary>
+    public bool TakeProfileFor(string username, string serviceDisplayName)
+    {
+        if (string.Equals(ProfileUsername, username, StringComparison.OrdinalIgnoreCase))
+        {
+            return true;
+        }
+
+        ProfileUsername = username;
+        DisplayName = serviceDisplayName;
+        PersonalMessage = YouTubeHandle = DiscordHandle = InstagramHandle = TikTokHandle = PlayStationHandle = XboxLiveHandle = string.Empty;
+        return false;
+    }
+
+    /// <summary>
+    /// Takes from a dialog's result only the values it changed from the copy it was opened with, so
+    /// values changed here meanwhile (alerts, sign-in) are kept.
+    /// </summary>
+    public void MergeChanges(MochaClientOptions opened, MochaClientOptions saved)
+    {
+        foreach (var property in typeof(MochaClientOptions).GetProperties())
+        {
+            if (JsonSerializer.Serialize(property.GetValue(saved)) != JsonSerializer.Serialize(property.GetValue(opened)))
+            {
+                property.SetValue(this, property.GetValue(saved));
+            }
+        }
     }
 
     /// <summary>

@@ -35,7 +35,8 @@ internal static class MochaEmoticonCatalog
     private static readonly string BundledPackRootPath = Path.Combine(AppContext.BaseDirectory, "Assets", "Emoticons");
 
     /// <summary>
-    /// Where the active pack key is read from and saved to; tests use options in memory.
+    /// Where the active pack key is read from and saved to: the main window's options, or options
+    /// in memory in the tests.
     /// </summary>
     internal static Func<MochaClientOptions> LoadOptions { get; set; } = MochaClientOptionsStore.Load;
 

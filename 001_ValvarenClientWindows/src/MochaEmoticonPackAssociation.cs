@@ -16,6 +16,12 @@ internal static class MochaEmoticonPackAssociation
     private const string ClassesPath = @"Software\Classes";
 
     /// <summary>
+    /// The main window's service addresses (MochaStartupArguments.ServiceArguments), so a pack opened
+    /// through the association signs in to the same service as the Run key.
+    /// </summary>
+    internal static string ServiceArguments { get; set; } = string.Empty;
+
+    /// <summary>
     /// False as well when the association points at another copy of the program.
     /// </summary>
     public static bool IsAssociated()
@@ -57,5 +63,5 @@ internal static class MochaEmoticonPackAssociation
         }
     }
 
-    private static string BuildOpenCommand() => $"\"{Environment.ProcessPath}\" \"%1\"";
+    internal static string BuildOpenCommand() => $"\"{Environment.ProcessPath}\" {ServiceArguments} \"%1\"";
 }

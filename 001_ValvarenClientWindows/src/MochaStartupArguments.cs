@@ -10,6 +10,12 @@ internal sealed record MochaStartupArguments(string PassportBaseUrl, string Serv
     public const string DefaultPassportBaseUrl = "https://passport.example";
     public const int DefaultServerPort = 1863;
 
+    /// <summary>
+    /// The service addresses as arguments for a command that starts the program again (the Run key,
+    /// the .mep association).
+    /// </summary>
+    public string ServiceArguments => $"--passport {PassportBaseUrl} --server {ServerHost}:{ServerPort}";
+
     public static MochaStartupArguments Parse(IReadOnlyList<string> args)
     {
         var passport = DefaultPassportBaseUrl;

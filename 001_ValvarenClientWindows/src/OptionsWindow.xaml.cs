@@ -356,6 +356,7 @@ public partial class OptionsWindow : Window
         var updated = new MochaClientOptions
         {
             DisplayName = DisplayNameBox.Text,
+            ProfileUsername = _workingCopy.ProfileUsername,
             PersonalMessage = PersonalMessageBox.Text,
             MessageFontDescription = _workingCopy.MessageFontDescription,
             MessageFontFamily = _workingCopy.MessageFontFamily,

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 using Valvaren.Client.Windows;
 using Valvaren.Protocol;
 
@@ -79,6 +80,47 @@ public class StartTests
         Assert.Contains("Chess", imported.ContactCategoryNames);
         Assert.Throws<InvalidDataException>(() => MochaContactListFile.Read("""{"Format":"Other","Version":1}""", imported));
         Assert.Throws<InvalidDataException>(() => MochaContactListFile.Read(json.Replace("\"Version\": 1", "\"Version\": 2"), imported));
+    }
+
+    [Fact]
+    public void PackAssociationStartsTheProgramWithTheRunKeysServiceAddresses()
+    {
+        var startup = MochaStartupArguments.Parse(["--passport", "https://localhost:5001", "--server", "localhost:9000"]);
+        MochaEmoticonPackAssociation.ServiceArguments = startup.ServiceArguments;
+        var command = MochaEmoticonPackAssociation.BuildOpenCommand().Replace("%1", @"C:\Packs\Aqua.mep");
+
+        var args = Regex.Matches(command, "\"[^\"]*\"|\\S+").Select(match => match.Value.Trim('"')).Skip(1).ToList();
+        Assert.Equal(startup with { OpenedFilePath = @"C:\Packs\Aqua.mep" }, MochaStartupArguments.Parse(args));
+    }
+
+    [Fact]
+    public void ADialogsResultTakesOnlyItsChangesAndKeepsWhatChangedWhileItWasOpen()
+    {
+        var options = new MochaClientOptions { DisplayName = "Ann " };
+        var opened = options.Clone();
+        var saved = opened.Clone();
+        saved.PreferredCameraName = "Camera";
+        options.AlertHistory.Insert(0, new MochaAlertHistoryEntry("1", "online", "Bob", "Bob", "Bob has just signed in.", 1));
+        options.ActiveEmoticonPackSourceKey = "file:Aqua.mep";
+
+        options.MergeChanges(opened, saved);
+
+        Assert.Equal(("Camera", "file:Aqua.mep", "Ann "), (options.PreferredCameraName, options.ActiveEmoticonPackSourceKey, options.DisplayName));
+        Assert.Equal("1", Assert.Single(options.AlertHistory).EntryId);
+    }
+
+    [Fact]
+    public void SignInOfAnotherAccountStartsFromItsOwnNameAndPublishesNoneOfThePreviousProfile()
+    {
+        var options = new MochaClientOptions { ProfileUsername = "ann@x", DisplayName = "Ann", PersonalMessage = "At the beach", XboxLiveHandle = "gamer" };
+
+        Assert.False(options.TakeProfileFor("bob@x", "Bob"));
+        Assert.Equal(("Bob", ""), (options.DisplayName, options.PersonalMessage));
+        Assert.Empty(MochaSocialHandleCatalog.BuildPublishedHandles(options));
+        options.PersonalMessage = "Home";
+        var reloaded = options.Clone();
+        Assert.True(reloaded.TakeProfileFor("BOB@X", "Robert"));
+        Assert.Equal(("Bob", "Home"), (reloaded.DisplayName, reloaded.PersonalMessage));
     }
 
     private static MessengerLegalDocumentsResponse Documents(string eulaRevision, string eulaText, string? scheduledRevision, string? scheduledText) =>
