@@ -287,12 +287,14 @@ public sealed class MochaClientOptions
     /// <summary>
     /// At sign-in: another account than the profile's starts from the service's display name with no
     /// personal message or handles, so it never publishes the other account's. False then, as the
-    /// account has no values of its own here to publish.
+    /// account has no values of its own here to publish. Values kept before any account was
+    /// recorded are taken as the signing-in account's.
     /// </summary>
     public bool TakeProfileFor(string username, string serviceDisplayName)
     {
-        if (string.Equals(ProfileUsername, username, StringComparison.OrdinalIgnoreCase))
+        if (ProfileUsername.Length == 0 || string.Equals(ProfileUsername, username, StringComparison.OrdinalIgnoreCase))
         {
+            ProfileUsername = username;
             return true;
         }
 
