@@ -20,12 +20,15 @@ namespace Valvaren.Protocol;
 /// <item>Switchboard: <c>ANS trid userId sessionId ticket</c> → one <c>IRO trid userId username displayName</c>
 /// per participant already there, then <c>ANS trid OK mediaTicket</c>; the others get
 /// <c>JOI 0 userId username displayName</c>, and <c>BYE 0 userId</c> when a participant's connection ends;
-/// <c>CAL trid userIdOrSignInName</c> → <c>CAL trid RINGING</c> (the invitee gets RNG); <c>MSG trid length</c> (JSON)
+/// <c>CAL trid userIdOrSignInName</c> → <c>CAL trid RINGING</c> (the invitee gets RNG), or <c>ERR trid OFFLINE</c> when
+/// the invitee is not signed in; <c>MSG trid length</c> (JSON)
 /// reaches the other participants as <c>MSG 0 fromUserId length</c>.</item>
 /// <item>Media companion: <c>MED trid userId sessionId mediaTicket channel</c> → <c>MED trid OK</c>, then
 /// <c>AUD trid length</c> / <c>VID trid length</c> reach the other participants' companions of the same
 /// session and channel as <c>AUD 0 fromUserId length</c> / <c>VID 0 fromUserId length</c>. The UDP relay
-/// (<see cref="MochaUdpMediaProtocol"/>) authenticates with the same user id, session id and media ticket.</item>
+/// (<see cref="MochaUdpMediaProtocol"/>) authenticates with the same user id, session id and media ticket;
+/// media of a session and channel reaches every other participant in it on either transport (whole payloads
+/// to companions, fragments to UDP members).</item>
 /// <item>Any refused request → <c>ERR trid code</c>.</item>
 /// </list>
 /// </summary>

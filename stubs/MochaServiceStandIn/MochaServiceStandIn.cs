@@ -46,8 +46,8 @@ public sealed class MochaServiceStandIn(MochaServiceStandInOptions options)
         _passport = builder.Build();
         _passport.MapPost("/api/messenger/register", Register);
         _passport.MapPost("/api/messenger/login", Login);
-        MochaStandInAccountPaths.Map(_passport, _state, options.LegalDirectory);
-        MochaStandInPackagePaths.Map(_passport, options.EmoticonsDirectory, options.UpdatesDirectory);
+        MochaStandInAccountPaths.Map(_passport, _state, FullPath(options.LegalDirectory));
+        MochaStandInPackagePaths.Map(_passport, FullPath(options.EmoticonsDirectory), FullPath(options.UpdatesDirectory));
         await _passport.StartAsync();
         PassportPort = new Uri(_passport.Urls.First()).Port;
 
@@ -55,8 +55,9 @@ public sealed class MochaServiceStandIn(MochaServiceStandInOptions options)
         _listener.Start();
         Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
         _udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, Port));
-        _ = AcceptLoopAsync(_listener);
-        _ = new MochaStandInUdpRelay(_udp, _state).RunAsync();
+        var relay = new MochaStandInUdpRelay(_udp, _state);
+        _ = AcceptLoopAsync(_listener, relay);
+        _ = relay.RunAsync();
     }
 
     public async Task StopAsync()
@@ -80,7 +81,12 @@ public sealed class MochaServiceStandIn(MochaServiceStandInOptions options)
         }
     }
 
-    private async Task AcceptLoopAsync(TcpListener listener)
+    /// <summary>
+    /// A relative folder is taken from the current directory; Results.File would take it from the web root.
+    /// </summary>
+    private static string? FullPath(string? directory) => directory is null ? null : Path.GetFullPath(directory);
+
+    private async Task AcceptLoopAsync(TcpListener listener, MochaStandInUdpRelay relay)
     {
         while (true)
         {
@@ -94,7 +100,7 @@ public sealed class MochaServiceStandIn(MochaServiceStandInOptions options)
                 return;
             }
 
-            _ = new MochaStandInConnection(client, _state).RunAsync();
+            _ = new MochaStandInConnection(client, _state, relay).RunAsync();
         }
     }
 

@@ -31,8 +31,8 @@ internal static class MochaStandInAccountPaths
             Results.Ok(new MessengerLegalStatusResponse(true, ReadLegalDocuments(legalDirectory), user.AcceptedEulaRevision, user.AcceptedPrivacyPolicyRevision))));
         passport.MapPost("/api/messenger/legal/acknowledge", (HttpContext context, MochaStandInLegalAcknowledgement acknowledgement) => WithUser(context, state, user =>
         {
-            user.AcceptedEulaRevision = acknowledgement.EulaRevision ?? string.Empty;
-            user.AcceptedPrivacyPolicyRevision = acknowledgement.PrivacyPolicyRevision ?? string.Empty;
+            user.AcceptedEulaRevision = acknowledgement.EulaRevision ?? user.AcceptedEulaRevision;
+            user.AcceptedPrivacyPolicyRevision = acknowledgement.PrivacyPolicyRevision ?? user.AcceptedPrivacyPolicyRevision;
             var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             return Results.Ok(new MessengerLegalAcknowledgeResponse(true, user.AcceptedEulaRevision, user.AcceptedPrivacyPolicyRevision, now, now));
         }));

@@ -1,18 +1,20 @@
 // One TCP connection to the stand-in: a notification, switchboard or media companion connection,
-// answering the commands listed on ProtocolIO from the shared state.
+// answering the commands listed on ProtocolIO from the shared state. A companion's media also reaches
+// the UDP members of its session and channel through the relay.
 using System.Net.Sockets;
 using System.Threading.Channels;
 using Valvaren.Protocol;
 
 namespace Valvaren.StandIn;
 
-internal sealed class MochaStandInConnection(TcpClient client, MochaStandInState state)
+internal sealed class MochaStandInConnection(TcpClient client, MochaStandInState state, MochaStandInUdpRelay relay)
 {
     private readonly Stream _stream = client.GetStream();
     private readonly Channel<Command> _outgoing = Channel.CreateUnbounded<Command>();
     private MochaStandInUser? _user;
     private MochaStandInSession? _session;
     private string? _mediaChannel;
+    private int _lastMediaSequenceNumber;
 
     public async Task RunAsync()
     {
@@ -38,6 +40,17 @@ internal sealed class MochaStandInConnection(TcpClient client, MochaStandInState
     }
 
     public void Close() => client.Dispose();
+
+    /// <summary>
+    /// A companion hears the whole payloads of the other users of its session's channel.
+    /// </summary>
+    public void SendMedia(string cmd, string fromUserId, string channel, byte[] payload)
+    {
+        if (_mediaChannel == channel && _user!.UserId != fromUserId)
+        {
+            Send(cmd, 0, [fromUserId], payload);
+        }
+    }
 
     private void Handle(Command command, int trid)
     {
@@ -112,7 +125,13 @@ internal sealed class MochaStandInConnection(TcpClient client, MochaStandInState
                         return;
                     }
 
-                    invited.Notification?.Send(
+                    if (invited.Notification is null)
+                    {
+                        Send("ERR", trid, "OFFLINE");
+                        return;
+                    }
+
+                    invited.Notification.Send(
                         "RNG", 0, _session.SessionId, _session.IssueJoinTicket(invited.UserId), _user!.UserId, Encode(_user.Username), Encode(_user.DisplayName));
                     Send("CAL", trid, "RINGING");
                     return;
@@ -139,11 +158,12 @@ internal sealed class MochaStandInConnection(TcpClient client, MochaStandInState
                     Send("MED", trid, "OK");
                     return;
                 case "AUD" or "VID" when _mediaChannel is not null:
-                    foreach (var companion in _session!.Companions.Where(companion => companion._user != _user && companion._mediaChannel == _mediaChannel))
+                    foreach (var companion in _session!.Companions)
                     {
-                        companion.Send(command.Cmd, 0, [_user!.UserId], command.Payload);
+                        companion.SendMedia(command.Cmd, _user!.UserId, _mediaChannel, command.Payload!);
                     }
 
+                    relay.SendToUdpMembers(_session, _user!.UserId, _mediaChannel, command.Cmd, ++_lastMediaSequenceNumber, command.Payload!);
                     return;
                 default:
                     Send("ERR", trid, "NOT_ALLOWED");

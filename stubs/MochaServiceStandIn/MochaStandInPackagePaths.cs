@@ -1,6 +1,7 @@
 // The stand-in's Passport paths for emoticon packs and update packages, read from the folders given
-// on its command line: --emoticons holds the .mep packs, --updates holds <product>/<channel>/<version>.zip.
-// Without a folder there are none.
+// on its command line: --emoticons holds the .mep packs, --updates holds <product>/<channel>/<version>.zip
+// and, optionally, <version>.json beside it with the manifest's notes, mandatory, legal_notice, eula_text
+// and privacy_policy_text. Without a folder there are none.
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -35,6 +36,8 @@ internal static class MochaStandInPackagePaths
             }
 
             var fileName = Path.GetFileName(package.Path);
+            var detailsPath = Path.ChangeExtension(package.Path, ".json");
+            var details = File.Exists(detailsPath) ? JsonSerializer.Deserialize<UpdateManifestResponse>(File.ReadAllText(detailsPath)) : null;
             using var stream = File.OpenRead(package.Path);
             return Results.Ok(new UpdateManifestResponse(
                 true,
@@ -46,11 +49,11 @@ internal static class MochaStandInPackagePaths
                 Convert.ToHexStringLower(SHA256.HashData(stream)),
                 stream.Length,
                 new DateTimeOffset(File.GetLastWriteTimeUtc(package.Path)).ToUnixTimeSeconds(),
-                null,
-                false,
-                null,
-                null,
-                null,
+                details?.Notes,
+                details?.Mandatory ?? false,
+                details?.LegalNotice,
+                details?.EulaText,
+                details?.PrivacyPolicyText,
                 null));
         });
         passport.MapGet("/api/updates/{product}/{channel}/package/{fileName}", (string product, string channel, string fileName)

@@ -1,6 +1,9 @@
 // The stand-in's UDP media relay (MochaUdpMediaProtocol): it checks the media ticket issued on
 // join for that user and session, then relays fragments and key-frame requests to the other
-// participants of the same session and media channel, with the sender's id.
+// participants of the same session and media channel, with the sender's id. The companions of that
+// session and channel get each payload whole once its fragments are in, and a companion's payloads
+// reach the UDP members in fragments as a UDP client sends them.
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using Valvaren.Protocol;
@@ -9,6 +12,9 @@ namespace Valvaren.StandIn;
 
 internal sealed class MochaStandInUdpRelay(UdpClient socket, MochaStandInState state)
 {
+    private readonly Stopwatch _clock = Stopwatch.StartNew();
+    private readonly Dictionary<(IPEndPoint From, string Cmd, int Sequence, int Count), byte[]?[]> _partialPackets = [];
+
     public async Task RunAsync()
     {
         while (true)
@@ -79,6 +85,13 @@ internal sealed class MochaStandInUdpRelay(UdpClient socket, MochaStandInState s
                     fragment.FragmentIndex,
                     fragment.FragmentCount,
                     fragment.Payload);
+                if (Reassemble(from, fragment) is { } payload)
+                {
+                    foreach (var companion in session.Companions)
+                    {
+                        companion.SendMedia(fragment.Cmd, senderUserId, channel, payload);
+                    }
+                }
             }
             else if (MochaUdpMediaProtocol.TryParseVideoKeyFrameRequest(packet, out _))
             {
@@ -94,5 +107,65 @@ internal sealed class MochaStandInUdpRelay(UdpClient socket, MochaStandInState s
         }
 
         return outgoing;
+    }
+
+    /// <summary>
+    /// Called under the state lock: one sequence number per payload, in fragments of at most
+    /// <see cref="MochaUdpMediaProtocol.RecommendedMediaFragmentPayloadBytes"/>.
+    /// </summary>
+    public void SendToUdpMembers(MochaStandInSession session, string senderUserId, string channel, string cmd, int sequenceNumber, byte[] payload)
+    {
+        const int fragmentBytes = MochaUdpMediaProtocol.RecommendedMediaFragmentPayloadBytes;
+        var fragmentCount = Math.Max(1, (payload.Length + fragmentBytes - 1) / fragmentBytes);
+        var timestampMs = (int)_clock.ElapsedMilliseconds;
+        foreach (var member in session.UdpMembers.Where(member => member.Value.UserId != senderUserId && member.Value.Channel == channel))
+        {
+            for (var index = 0; index < fragmentCount; index++)
+            {
+                var offset = index * fragmentBytes;
+                try
+                {
+                    socket.Send(MochaUdpMediaProtocol.CreateRelayedMediaFragment(
+                        cmd, senderUserId, sequenceNumber, timestampMs, false, index, fragmentCount,
+                        payload.AsSpan(offset, Math.Min(fragmentBytes, payload.Length - offset))), member.Key);
+                }
+                catch (SocketException)
+                {
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// The whole payload once its last missing fragment arrives, and otherwise null; packets well
+    /// behind a completed one from the same sender will not complete any more.
+    /// </summary>
+    private byte[]? Reassemble(IPEndPoint from, MochaUdpMediaPacketFragment fragment)
+    {
+        if (fragment.FragmentCount == 1)
+        {
+            return fragment.Payload;
+        }
+
+        var key = (from, fragment.Cmd, fragment.SequenceNumber, fragment.FragmentCount);
+        if (!_partialPackets.TryGetValue(key, out var parts))
+        {
+            parts = new byte[fragment.FragmentCount][];
+            _partialPackets[key] = parts;
+        }
+
+        parts[fragment.FragmentIndex] = fragment.Payload;
+        if (parts.Any(part => part is null))
+        {
+            return null;
+        }
+
+        foreach (var stale in _partialPackets.Keys.Where(other =>
+                     other == key || (other.From.Equals(from) && other.Cmd == fragment.Cmd && other.Sequence < fragment.SequenceNumber - 64)).ToList())
+        {
+            _partialPackets.Remove(stale);
+        }
+
+        return parts.SelectMany(part => part!).ToArray();
     }
 }

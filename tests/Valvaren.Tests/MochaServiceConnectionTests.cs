@@ -82,6 +82,8 @@ public sealed class MochaServiceConnectionTests : IAsyncLifetime
         var disconnected = Expect<object?>(handler => ann.Disconnected += (sender, _) => handler(sender));
         bob.Close();
         Assert.Equal((bobClaims.UserId, "FLN"), await offline);
+        // A contact who is not signed in is refused instead of rung.
+        Assert.Contains("OFFLINE", (await Assert.ThrowsAsync<InvalidOperationException>(() => ann.OpenConversationAsync(bobClaims.UserId))).Message);
         await _standIn.StopAsync();
         Assert.Same(ann, await disconnected);
     }
@@ -175,6 +177,41 @@ public sealed class MochaServiceConnectionTests : IAsyncLifetime
         {
             annVideo.Close();
             bobVideo.Close();
+        }
+    }
+
+    [Fact]
+    public async Task A_udp_member_and_a_companion_hear_each_other()
+    {
+        var (annSb, bobSb) = await StartConversationAsync();
+        var annVideo = new MochaUdpMediaRelayConnection();
+        var bobVideo = Track(bobSb.CreateCompanionConnection());
+        try
+        {
+            Assert.True(annSb.TryGetStoredSessionAuthentication(out var sessionId, out var challenge, out var proof));
+            await annVideo.ConnectAndAuthenticateAsync(annSb.ConnectedHost!, annSb.ConnectedPort, sessionId, challenge, proof, "video");
+            await bobVideo.ConnectAsync(bobSb.ConnectedHost!, bobSb.ConnectedPort);
+            Assert.True(await bobVideo.AuthenticateMediaAsync("video"));
+            annVideo.FlushPending();
+            bobVideo.FlushPending();
+
+            // Frames of more than one fragment, whole on the companion and reassembled over UDP.
+            var frame = Enumerable.Range(0, 2500).Select(value => (byte)value).ToArray();
+            var toCompanion = Expect<(string, byte[])>(handler => bobVideo.PayloadReceived += (cmd, bytes) => handler((cmd, bytes)));
+            await annVideo.SendPayloadAsync("VID", frame);
+            var (cmd, bytes) = await toCompanion;
+            Assert.Equal("VID", cmd);
+            Assert.Equal(frame, bytes);
+
+            var toUdp = Expect<MochaUdpReceivedMediaPacket>(handler => annVideo.MediaPacketReceived += handler);
+            await bobVideo.SendPayloadAsync("VID", [.. frame.Reverse()]);
+            var packet = await toUdp;
+            Assert.Equal(("VID", bobSb.UserId, 1), (packet.Cmd, packet.SenderUserId, packet.SequenceNumber));
+            Assert.Equal(frame.Reverse(), packet.Payload);
+        }
+        finally
+        {
+            annVideo.Close();
         }
     }
 
