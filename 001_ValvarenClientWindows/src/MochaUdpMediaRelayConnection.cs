@@ -12,7 +12,7 @@ internal sealed class MochaUdpMediaRelayConnection
 {
     private readonly MochaPendingWriteQueue _writes = new();
     private readonly Stopwatch _clock = Stopwatch.StartNew();
-    private readonly Dictionary<(string? Sender, string Cmd, int Sequence), byte[]?[]> _partialPackets = [];
+    private readonly MochaUdpMediaFragmentAssembler _fragments = new();
     private UdpClient? _udp;
     private int _lastSequenceNumber;
     private volatile bool _closed;
@@ -134,44 +134,11 @@ internal sealed class MochaUdpMediaRelayConnection
                 VideoKeyFrameRequested?.Invoke();
             }
             else if (MochaUdpMediaProtocol.TryParseMediaFragment(received.Buffer, out var fragment) &&
-                     Reassemble(fragment!) is { } payload)
+                     _fragments.Add(fragment!.SenderUserId, fragment) is { } payload)
             {
                 MediaPacketReceived?.Invoke(new MochaUdpReceivedMediaPacket(
                     fragment!.Cmd, fragment.SenderUserId, payload, fragment.SequenceNumber, fragment.PresentationTimestampMs, fragment.IsKeyFrame));
             }
         }
-    }
-
-    /// <summary>
-    /// Returns the whole payload once its last missing fragment arrives, and otherwise null.
-    /// </summary>
-    private byte[]? Reassemble(MochaUdpMediaPacketFragment fragment)
-    {
-        if (fragment.FragmentCount == 1)
-        {
-            return fragment.Payload;
-        }
-
-        var key = (fragment.SenderUserId, fragment.Cmd, fragment.SequenceNumber);
-        if (!_partialPackets.TryGetValue(key, out var parts))
-        {
-            parts = new byte[fragment.FragmentCount][];
-            _partialPackets[key] = parts;
-        }
-
-        parts[fragment.FragmentIndex] = fragment.Payload;
-        if (parts.Any(part => part is null))
-        {
-            return null;
-        }
-
-        // Packets that lost a fragment and are well behind this one will not complete any more.
-        foreach (var stale in _partialPackets.Keys.Where(other =>
-                     other == key || (other.Sender == key.SenderUserId && other.Cmd == key.Cmd && other.Sequence < key.SequenceNumber - 64)).ToList())
-        {
-            _partialPackets.Remove(stale);
-        }
-
-        return parts.SelectMany(part => part!).ToArray();
     }
 }

@@ -13,7 +13,7 @@ namespace Valvaren.StandIn;
 internal sealed class MochaStandInUdpRelay(UdpClient socket, MochaStandInState state)
 {
     private readonly Stopwatch _clock = Stopwatch.StartNew();
-    private readonly Dictionary<(IPEndPoint From, string Cmd, int Sequence, int Count), byte[]?[]> _partialPackets = [];
+    private readonly MochaUdpMediaFragmentAssembler _fragments = new();
 
     public async Task RunAsync()
     {
@@ -85,7 +85,7 @@ internal sealed class MochaStandInUdpRelay(UdpClient socket, MochaStandInState s
                     fragment.FragmentIndex,
                     fragment.FragmentCount,
                     fragment.Payload);
-                if (Reassemble(from, fragment) is { } payload)
+                if (_fragments.Add(from.ToString(), fragment) is { } payload)
                 {
                     foreach (var companion in session.Companions)
                     {
@@ -134,38 +134,5 @@ internal sealed class MochaStandInUdpRelay(UdpClient socket, MochaStandInState s
                 }
             }
         }
-    }
-
-    /// <summary>
-    /// The whole payload once its last missing fragment arrives, and otherwise null; packets well
-    /// behind a completed one from the same sender will not complete any more.
-    /// </summary>
-    private byte[]? Reassemble(IPEndPoint from, MochaUdpMediaPacketFragment fragment)
-    {
-        if (fragment.FragmentCount == 1)
-        {
-            return fragment.Payload;
-        }
-
-        var key = (from, fragment.Cmd, fragment.SequenceNumber, fragment.FragmentCount);
-        if (!_partialPackets.TryGetValue(key, out var parts))
-        {
-            parts = new byte[fragment.FragmentCount][];
-            _partialPackets[key] = parts;
-        }
-
-        parts[fragment.FragmentIndex] = fragment.Payload;
-        if (parts.Any(part => part is null))
-        {
-            return null;
-        }
-
-        foreach (var stale in _partialPackets.Keys.Where(other =>
-                     other == key || (other.From.Equals(from) && other.Cmd == fragment.Cmd && other.Sequence < fragment.SequenceNumber - 64)).ToList())
-        {
-            _partialPackets.Remove(stale);
-        }
-
-        return parts.SelectMany(part => part!).ToArray();
     }
 }
