@@ -14,7 +14,6 @@ internal sealed class MochaStandInConnection(TcpClient client, MochaStandInState
     private MochaStandInUser? _user;
     private MochaStandInSession? _session;
     private string? _mediaChannel;
-    private int _lastMediaSequenceNumber;
 
     public async Task RunAsync()
     {
@@ -163,7 +162,9 @@ internal sealed class MochaStandInConnection(TcpClient client, MochaStandInState
                         companion.SendMedia(command.Cmd, _user!.UserId, _mediaChannel, command.Payload!);
                     }
 
-                    relay.SendToUdpMembers(_session, _user!.UserId, _mediaChannel, command.Cmd, ++_lastMediaSequenceNumber, command.Payload!);
+                    var sequenceNumber = _session.LastMediaSequenceNumbers.GetValueOrDefault((_user!.UserId, _mediaChannel)) + 1;
+                    _session.LastMediaSequenceNumbers[(_user.UserId, _mediaChannel)] = sequenceNumber;
+                    relay.SendToUdpMembers(_session, _user.UserId, _mediaChannel, command.Cmd, sequenceNumber, command.Payload!);
                     return;
                 default:
                     Send("ERR", trid, "NOT_ALLOWED");

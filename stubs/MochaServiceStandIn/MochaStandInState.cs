@@ -36,6 +36,8 @@ internal sealed class MochaStandInSession(string sessionId)
     public List<MochaStandInConnection> Participants { get; } = [];
     public List<MochaStandInConnection> Companions { get; } = [];
     public Dictionary<IPEndPoint, (string UserId, string Channel)> UdpMembers { get; } = [];
+    // Per user and channel over both transports and reconnects, so a receiver never sees them restart.
+    public Dictionary<(string UserId, string Channel), int> LastMediaSequenceNumbers { get; } = [];
 
     public string IssueJoinTicket(string userId)
     {

@@ -85,6 +85,8 @@ internal sealed class MochaStandInUdpRelay(UdpClient socket, MochaStandInState s
                     fragment.FragmentIndex,
                     fragment.FragmentCount,
                     fragment.Payload);
+                session.LastMediaSequenceNumbers[(senderUserId, channel)] =
+                    Math.Max(session.LastMediaSequenceNumbers.GetValueOrDefault((senderUserId, channel)), fragment.SequenceNumber);
                 if (_fragments.Add(from.ToString(), fragment) is { } payload)
                 {
                     foreach (var companion in session.Companions)

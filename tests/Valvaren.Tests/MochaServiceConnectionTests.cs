@@ -204,10 +204,20 @@ public sealed class MochaServiceConnectionTests : IAsyncLifetime
             Assert.Equal("VID", cmd);
             Assert.Equal(frame, bytes);
 
+            // Bob's numbers go on when his relay connection gives way to the companion.
+            var bobRelay = new MochaUdpMediaRelayConnection();
+            Assert.True(bobSb.TryGetStoredSessionAuthentication(out sessionId, out challenge, out proof));
+            await bobRelay.ConnectAndAuthenticateAsync(bobSb.ConnectedHost!, bobSb.ConnectedPort, sessionId, challenge, proof, "video");
+            bobRelay.FlushPending();
+            var fromRelay = Expect<MochaUdpReceivedMediaPacket>(handler => annVideo.MediaPacketReceived += handler);
+            await bobRelay.SendPayloadAsync("VID", [7]);
+            Assert.Equal(1, (await fromRelay).SequenceNumber);
+            bobRelay.Close();
+
             var toUdp = Expect<MochaUdpReceivedMediaPacket>(handler => annVideo.MediaPacketReceived += handler);
             await bobVideo.SendPayloadAsync("VID", [.. frame.Reverse()]);
             var packet = await toUdp;
-            Assert.Equal(("VID", bobSb.UserId, 1), (packet.Cmd, packet.SenderUserId, packet.SequenceNumber));
+            Assert.Equal(("VID", bobSb.UserId, 2), (packet.Cmd, packet.SenderUserId, packet.SequenceNumber));
             Assert.Equal(frame.Reverse(), packet.Payload);
         }
         finally
