@@ -95,7 +95,8 @@ public partial class MainWindow
             _trayIcon.DoubleClick += (_, _) => ShowFromTray();
         }
 
-        using var tray = MochaClientAssetCatalog.TryLoadTrayBaseBitmap(16) ?? new Drawing.Bitmap(Drawing.SystemIcons.Application.ToBitmap(), 16, 16);
+        using var applicationIcon = Drawing.SystemIcons.Application.ToBitmap();
+        using var tray = MochaClientAssetCatalog.TryLoadTrayBaseBitmap(16) ?? new Drawing.Bitmap(applicationIcon, 16, 16);
         using (var status = MochaClientAssetCatalog.TryLoadStatusBitmap(_myStatus, IsSignedIn, false, 9))
         {
             if (status is not null)
