@@ -44,8 +44,6 @@ internal sealed record MochaRawVideoFrame(int Width, int Height, int Stride, byt
 public partial class MainWindow : Window
 {
     private static readonly JsonSerializerOptions WebJsonOptions = new(JsonSerializerDefaults.Web);
-    // As long as ChatWindow keeps an incoming call invitation open (its IncomingMediaInviteToastTimeout).
-    private static readonly TimeSpan CallToastLifetime = TimeSpan.FromSeconds(30);
     private readonly MochaStartupArguments _startup;
     private readonly X509Certificate2 _mochaRootCa = MochaClientCertificates.LoadEmbeddedRootCertificate();
     private readonly ObservableCollection<RosterEntry> _contacts = [];
@@ -543,7 +541,7 @@ public partial class MainWindow : Window
             return false;
         }
 
-        Alert(MochaToastKind.Alert, "invite", senderLabel, promptText, true, null, [new MochaToastAction("Accept", accept), new MochaToastAction("Decline", decline)], autoCloseInterval: CallToastLifetime);
+        Alert(MochaToastKind.Alert, "invite", senderLabel, promptText, true, null, [new MochaToastAction("Accept", accept), new MochaToastAction("Decline", decline)], autoCloseInterval: ChatWindow.IncomingMediaInviteToastTimeout);
         return true;
     }
 

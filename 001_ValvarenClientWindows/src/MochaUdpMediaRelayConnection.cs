@@ -84,16 +84,13 @@ internal sealed class MochaUdpMediaRelayConnection
     {
         var sequenceNumber = Interlocked.Increment(ref _lastSequenceNumber);
         var timestampMs = (int)_clock.ElapsedMilliseconds;
-        const int fragmentBytes = MochaUdpMediaProtocol.RecommendedMediaFragmentPayloadBytes;
-        var fragmentCount = Math.Max(1, (payload.Length + fragmentBytes - 1) / fragmentBytes);
+        var parts = MochaUdpMediaFragmentAssembler.Split(payload);
         return _writes.Enqueue(async () =>
         {
-            for (var index = 0; index < fragmentCount; index++)
+            for (var index = 0; index < parts.Count; index++)
             {
-                var offset = index * fragmentBytes;
                 var fragment = MochaUdpMediaProtocol.CreateClientMediaFragment(
-                    cmd, sequenceNumber, timestampMs, isKeyFrame, index, fragmentCount,
-                    payload.AsSpan(offset, Math.Min(fragmentBytes, payload.Length - offset)));
+                    cmd, sequenceNumber, timestampMs, isKeyFrame, index, parts.Count, parts[index].Span);
                 await _udp!.SendAsync(fragment, ct);
             }
         });

@@ -9,6 +9,19 @@ public sealed class MochaUdpMediaFragmentAssembler
     private readonly Dictionary<(string? Sender, string Cmd, int Sequence), byte[]?[]> _partialPackets = [];
 
     /// <summary>
+    /// The parts of at most <see cref="MochaUdpMediaProtocol.RecommendedMediaFragmentPayloadBytes"/> that a
+    /// payload goes out in, one fragment each (one empty part for an empty payload).
+    /// </summary>
+    public static IReadOnlyList<ReadOnlyMemory<byte>> Split(byte[] payload)
+    {
+        const int fragmentBytes = MochaUdpMediaProtocol.RecommendedMediaFragmentPayloadBytes;
+        var fragmentCount = Math.Max(1, (payload.Length + fragmentBytes - 1) / fragmentBytes);
+        return Enumerable.Range(0, fragmentCount)
+            .Select(index => new ReadOnlyMemory<byte>(payload, index * fragmentBytes, Math.Min(fragmentBytes, payload.Length - index * fragmentBytes)))
+            .ToArray();
+    }
+
+    /// <summary>
     /// Returns the whole payload once its last missing fragment arrives, and otherwise null.
     /// </summary>
     public byte[]? Add(string? sender, MochaUdpMediaPacketFragment fragment)

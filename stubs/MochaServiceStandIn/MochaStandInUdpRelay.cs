@@ -117,19 +117,16 @@ internal sealed class MochaStandInUdpRelay(UdpClient socket, MochaStandInState s
     /// </summary>
     public void SendToUdpMembers(MochaStandInSession session, string senderUserId, string channel, string cmd, int sequenceNumber, byte[] payload)
     {
-        const int fragmentBytes = MochaUdpMediaProtocol.RecommendedMediaFragmentPayloadBytes;
-        var fragmentCount = Math.Max(1, (payload.Length + fragmentBytes - 1) / fragmentBytes);
+        var parts = MochaUdpMediaFragmentAssembler.Split(payload);
         var timestampMs = (int)_clock.ElapsedMilliseconds;
         foreach (var member in session.UdpMembers.Where(member => member.Value.UserId != senderUserId && member.Value.Channel == channel))
         {
-            for (var index = 0; index < fragmentCount; index++)
+            for (var index = 0; index < parts.Count; index++)
             {
-                var offset = index * fragmentBytes;
                 try
                 {
                     socket.Send(MochaUdpMediaProtocol.CreateRelayedMediaFragment(
-                        cmd, senderUserId, sequenceNumber, timestampMs, false, index, fragmentCount,
-                        payload.AsSpan(offset, Math.Min(fragmentBytes, payload.Length - offset))), member.Key);
+                        cmd, senderUserId, sequenceNumber, timestampMs, false, index, parts.Count, parts[index].Span), member.Key);
                 }
                 catch (SocketException)
                 {
