@@ -19,10 +19,10 @@ public partial class AlertHistoryWindow : Window
         // A null callback becomes a no-op, so confirming the clear never throws.
         _clearHistoryAction = clearHistoryAction ?? (() => { });
         HistoryListView.ItemsSource = _items;
-        ReplaceEntries(entries);
-        // The ready flag is set only after the first load, so the selection events raised while
-        // the list fills leave the details pane alone.
+        // The ready flag is set once every control exists and before the first load, so the
+        // first alert's selection fills the details pane.
         _isUiReady = true;
+        ReplaceEntries(entries);
         ApplyFilter();
     }
 

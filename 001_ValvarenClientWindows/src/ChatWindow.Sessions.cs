@@ -31,8 +31,8 @@ public partial class ChatWindow
             }
 
             // Set before the first await so that a second caller arriving during the connect sees
-            // the in-flight flag. The finally block at the end always clears it, on success and on
-            // failure alike.
+            // the in-flight flag. A UDP success clears it there; the finally block at the end clears
+            // it after the TCP attempt, on success and on failure alike.
             _audioMediaConnectionConnecting = true;
         }
         else
@@ -87,6 +87,7 @@ public partial class ChatWindow
                     _audioMediaSb = null;
                     _audioMediaConnectionReady = true;
                     _audioMediaConnectionFailed = false;
+                    _audioMediaConnectionConnecting = false;
                     _audioMediaTransportKind = "udp";
                     // The stale UDP failure text is cleared once UDP works, so it no longer
                     // describes the current transport.
@@ -98,6 +99,7 @@ public partial class ChatWindow
                     _videoMediaSb = null;
                     _videoMediaConnectionReady = true;
                     _videoMediaConnectionFailed = false;
+                    _videoMediaConnectionConnecting = false;
                     _videoMediaTransportKind = "udp";
                     _lastVideoUdpFailureMessage = null;
                 }

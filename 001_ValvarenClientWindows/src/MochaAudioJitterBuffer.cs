@@ -47,9 +47,13 @@ internal sealed class MochaAudioJitterBuffer
     {
         lock (_gate)
         {
-            // The first packet seen after construction or Reset fixes the starting sequence; a
-            // lower-numbered packet arriving later is treated as too late.
+            // The first packet seen after construction or Reset sets the starting sequence; until the
+            // buffer is primed, a lower-numbered packet moves the start back to it.
             _nextSequenceNumber ??= sequenceNumber;
+            if (!_primed && sequenceNumber < _nextSequenceNumber.Value)
+            {
+                _nextSequenceNumber = sequenceNumber;
+            }
 
             // Anything below the next expected number arrives after its slot was played or
             // skipped, so it is dropped and counted as skipped, not reordered.
@@ -74,8 +78,8 @@ internal sealed class MochaAudioJitterBuffer
 
             if (!_primed)
             {
-                // Wait for a second frame before releasing anything; the start stays the first
-                // frame seen, as fixed above.
+                // Wait for a second frame before releasing anything, so a
+                // slightly late first frame can still be put in order.
                 if (_frames.Count < 2)
                 {
                     return Array.Empty<MochaBufferedAudioPacket>();

@@ -128,7 +128,7 @@ internal sealed class MochaAutoUpdater
             currentVersionDisplay,
             availableVersionDisplay,
             updateCategory);
-        await File.WriteAllTextAsync(installerScriptPath, script, System.Text.Encoding.ASCII, cancellationToken);
+        await File.WriteAllTextAsync(installerScriptPath, script, System.Text.Encoding.UTF8, cancellationToken);
 
         try
         {
@@ -146,6 +146,8 @@ internal sealed class MochaAutoUpdater
         }
         catch (Win32Exception ex) when (requiresElevation)
         {
+            // The installer never started, so no update is pending.
+            File.Delete(updateStatePath);
             throw new InvalidOperationException("Mocha Messenger needs administrator approval to update files inside Program Files. Accept the UAC prompt and try the update again.", ex);
         }
     }

@@ -275,10 +275,12 @@ public sealed class MochaClientOptions
             ProtectedAutoSignInPassword = ProtectedAutoSignInPassword,
             ContactSortMode = ContactSortMode,
             ContactCategoryNames = (ContactCategoryNames ?? []).ToList(),
+            // Deserialized keys that differ only in case are one key here, with their groups merged.
             ContactGroups = (ContactGroups ?? new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase))
+                .GroupBy(pair => pair.Key, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(
-                    pair => pair.Key,
-                    pair => (pair.Value ?? []).ToList(),
+                    keyGroups => keyGroups.Key,
+                    keyGroups => keyGroups.SelectMany(pair => pair.Value ?? []).ToList(),
                     StringComparer.OrdinalIgnoreCase),
             AlertHistory = (AlertHistory ?? []).ToList()
         };
@@ -399,15 +401,14 @@ public sealed class MochaClientOptions
             .Select(name => name.Trim())
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
-        // Group keys are trimmed after filtering, so two keys that differ only in case or
-        // surrounding spaces ("Work" and " work") collide and make ToDictionary throw. Inside
-        // Load, that exception falls into the catch, and every saved setting reverts to its
-        // default.
+        // Keys that differ only in case or surrounding spaces ("Work" and " work") are one key,
+        // and their groups are merged.
         sanitized.ContactGroups = (sanitized.ContactGroups ?? new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase))
             .Where(pair => !string.IsNullOrWhiteSpace(pair.Key))
+            .GroupBy(pair => pair.Key.Trim(), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(
-                pair => pair.Key.Trim(),
-                pair => (pair.Value ?? [])
+                keyGroups => keyGroups.Key,
+                keyGroups => keyGroups.SelectMany(pair => pair.Value ?? [])
                     .Where(group => !string.IsNullOrWhiteSpace(group))
                     .Select(group => group.Trim())
                     .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -480,8 +481,9 @@ public sealed class MochaClientOptions
 }
 
 /// <summary>
-/// Protects the remembered password with DPAPI, scoped to the current Windows user. Only that user
-/// can read it back, and the extra entropy must be the same for Protect and Unprotect.
+/// Protects the remembered passwords (sign-in and proxy) with DPAPI, scoped to the current Windows
+/// user. Only that user can read them back, and the extra entropy must be the same for Protect and
+/// Unprotect.
 /// </summary>
 public static class MochaCredentialProtector
 {
@@ -550,8 +552,10 @@ public static class MochaClientOptionsStore
 
             var json = File.ReadAllText(path);
             // JSON "null" deserializes to null, and Sanitize turns that into the defaults.
-            var options = JsonSerializer.Deserialize<MochaClientOptions>(json);
-            return MochaClientOptions.Sanitize(options);
+            var options = MochaClientOptions.Sanitize(JsonSerializer.Deserialize<MochaClientOptions>(json));
+            // A proxy password saved before it was protected is still read as it stands.
+            options.ProxyPassword = MochaCredentialProtector.Unprotect(options.ProxyPassword) ?? options.ProxyPassword;
+            return options;
         }
         catch
         {
@@ -570,7 +574,10 @@ public static class MochaClientOptionsStore
         // Creates the roaming profile folder on first save, because WriteAllText doesn't create
         // directories.
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        var json = JsonSerializer.Serialize(MochaClientOptions.Sanitize(options), JsonOptions);
+        var sanitized = MochaClientOptions.Sanitize(options);
+        // The proxy password is written protected, as the remembered sign-in password is.
+        sanitized.ProxyPassword = MochaCredentialProtector.Protect(sanitized.ProxyPassword);
+        var json = JsonSerializer.Serialize(sanitized, JsonOptions);
         File.WriteAllText(path, json);
     }
 

@@ -151,13 +151,14 @@ public partial class OptionsWindow : Window
     {
         // The dialog opens on the current working font and colour.
         var currentStyle = MochaMessageFormatting.FromOptions(_workingCopy);
+        using var currentFont = currentStyle.ToDrawingFont();
         using var dialog = new System.Windows.Forms.FontDialog
         {
             AllowVerticalFonts = false,
             FontMustExist = true,
             ShowColor = true,
             ShowEffects = true,
-            Font = currentStyle.ToDrawingFont(),
+            Font = currentFont,
             Color = currentStyle.ToDrawingColor()
         };
 

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Valvaren.Client.Windows;
 using Valvaren.Protocol;
 
@@ -51,6 +52,18 @@ public class MessageStyleAndOptionsTests
     public void NormalizeColorHexGivesUpperCaseSixDigitForm(string? input, string expected)
     {
         Assert.Equal(expected, MochaMessageFormatting.NormalizeColorHex(input));
+    }
+
+    [Fact]
+    public void SavedContactGroupsUnderKeysDifferingInCaseAreOneKeyWithTheirGroupsMerged()
+    {
+        // Load's Sanitize starts from this copy of the saved file; its font rules need WPF, which
+        // does not run here.
+        var loaded = JsonSerializer.Deserialize<MochaClientOptions>(
+            """{"DisplayName":"Ann","ContactGroups":{"bob@x":["Chess"],"BOB@x":["Family"]}}""")!.Clone();
+
+        Assert.Equal("Ann", loaded.DisplayName);
+        Assert.Equal(["Chess", "Family"], Assert.Single(loaded.ContactGroups).Value);
     }
 
     [Fact]

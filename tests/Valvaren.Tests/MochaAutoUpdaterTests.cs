@@ -63,20 +63,26 @@ public sealed class MochaAutoUpdaterTests
     }
 
     [Fact]
-    public async Task PackageDownloadIsCheckedBeforeItIsUnpacked()
+    public async Task PackageIsCheckedBeforeItIsUnpackedAndTheInstallerScriptKeepsTheFolderName()
     {
         await using var server = await MochaTestHttpsServer.StartAsync();
-        var appDirectory = Directory.CreateTempSubdirectory("mocha-app").FullName;
+        var appDirectory = Directory.CreateTempSubdirectory("mocha-app-é").FullName;
         var executablePath = Path.Combine(appDirectory, "Mocha.exe");
         File.WriteAllText(executablePath, "");
-        using var zipStream = new MemoryStream();
-        using (var archive = new ZipArchive(zipStream, ZipArchiveMode.Create, true))
+        static byte[] Zip(string entryName)
         {
-            archive.CreateEntry("readme.txt");
+            using var zipStream = new MemoryStream();
+            using (var archive = new ZipArchive(zipStream, ZipArchiveMode.Create, true))
+            {
+                archive.CreateEntry(entryName);
+            }
+
+            return zipStream.ToArray();
         }
 
-        var package = zipStream.ToArray();
-        server.Respond = request => request.Path == "/p.zip" ? (200, package) : (404, []);
+        var package = Zip("readme.txt");
+        var clientPackage = Zip("Mocha.exe");
+        server.Respond = request => request.Path switch { "/p.zip" => (200, package), "/client.zip" => (200, clientPackage), _ => (404, []) };
         async Task<string> PrepareFailureAsync(string path, string? sha256, string directory)
             => (await Assert.ThrowsAsync<InvalidOperationException>(() => Updater.PrepareUpdateAndLaunchInstallerAsync(
                 Manifest(NewerVersion, new Uri(server.BaseUri, path).AbsoluteUri, sha256), directory, executablePath, 1, "1.0", NewerVersion, "Recommended"))).Message;
@@ -89,8 +95,17 @@ public sealed class MochaAutoUpdaterTests
             "The downloaded update package did not contain the application files in the expected layout.",
             await PrepareFailureAsync("/p.zip", Convert.ToHexString(SHA256.HashData(package)), appDirectory));
 
+        // A package with the client is staged with an installer script that names the folder as it
+        // is; the installer itself does not start here, where there is no PowerShell.
+        await Assert.ThrowsAsync<System.ComponentModel.Win32Exception>(() => Updater.PrepareUpdateAndLaunchInstallerAsync(
+            Manifest(NewerVersion, new Uri(server.BaseUri, "/client.zip").AbsoluteUri), appDirectory, executablePath, 1, "1.0", NewerVersion, "Recommended"));
+        var stagedDirectories = Directory.GetDirectories(Path.Combine(Path.GetTempPath(), "MochaMessenger", "updates"), NewerVersion + "-*");
+        var script = stagedDirectories.Select(staged => Path.Combine(staged, "apply-update.ps1")).Where(File.Exists).OrderBy(File.GetLastWriteTimeUtc).Last();
+        Assert.Contains($"$targetRoot = '{appDirectory}'", File.ReadAllText(script));
+        Updater.ConsumePendingUpdateFailureMessage(appDirectory);
+
         Directory.Delete(appDirectory, true);
-        foreach (var staged in Directory.GetDirectories(Path.Combine(Path.GetTempPath(), "MochaMessenger", "updates"), NewerVersion + "-*"))
+        foreach (var staged in stagedDirectories)
         {
             Directory.Delete(staged, true);
         }
