@@ -28,7 +28,7 @@ namespace Valvaren.Client.Windows
 {
     public partial class ChatWindow : Window
     {
-        private void HandleIncomingMediaCancelAsync(string fromUserId, JsonElement root)
+        private void HandleIncomingMediaCancel(string fromUserId, JsonElement root)
         {
             var inviteId = TryGetString(root, "inviteId");
             // When the message has no mode, it is inferred from whether video is active right now.
@@ -460,7 +460,7 @@ namespace Valvaren.Client.Windows
             }
         }
 
-        private void HandleIncomingMediaAudioAsync(JsonElement root)
+        private void HandleIncomingMediaAudio(JsonElement root)
         {
             var audioChunk = TryGetString(root, "data");
             if (string.IsNullOrWhiteSpace(audioChunk))
@@ -481,7 +481,7 @@ namespace Valvaren.Client.Windows
             HandleIncomingMediaAudioBytes(encodedAudio);
         }
 
-        private void HandleIncomingMediaVideoFrameAsync(JsonElement root)
+        private void HandleIncomingMediaVideoFrame(JsonElement root)
         {
             var frameData = TryGetString(root, "data");
             if (string.IsNullOrWhiteSpace(frameData))

@@ -536,7 +536,7 @@ public partial class ChatWindow
     {
         if (GetRemoteParticipantCount() != 1)
         {
-            ShowPlaceholder("Voice and video conversations are only available in one-to-one chats right now.");
+            ShowInformationMessage("Voice and video conversations are only available in one-to-one chats right now.");
             return;
         }
 
@@ -959,7 +959,7 @@ public partial class ChatWindow
     /// Handles a reply to the pending outgoing invite. Replies whose id does not match the pending
     /// invite are ignored.
     /// </summary>
-    private void HandleIncomingMediaResponseAsync(string fromUserId, JsonElement root)
+    private void HandleIncomingMediaResponse(string fromUserId, JsonElement root)
     {
         var inviteId = TryGetString(root, "inviteId");
         var mode = ParseMediaInviteMode(TryGetString(root, "mode"));

@@ -623,7 +623,7 @@ public partial class ChatWindow
         ActionSidebarArrowText.Text = expanded ? "▲" : "▼";
     }
 
-    private void ShowPlaceholder(string message)
+    private void ShowInformationMessage(string message)
     {
         MessageBox.Show(
             this,
