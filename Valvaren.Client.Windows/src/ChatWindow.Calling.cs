@@ -766,7 +766,7 @@ public partial class ChatWindow
         // ignored because the call is already over locally.
         try
         {
-            await SendConversationPayloadAsync(new MediaCancelPayload2<string, string, string, string, string>(
+            await SendConversationPayloadAsync(new MediaCancelPayload<string, string, string, string, string>(
                 "media-cancel",
                 Guid.NewGuid().ToString("N"),
                 ToWireMediaMode(mode),

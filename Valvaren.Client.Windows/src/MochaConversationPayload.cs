@@ -13,7 +13,7 @@ internal sealed record PendingMediaInvite(string InviteId, MediaInviteMode Mode,
 
 internal sealed record MediaPayload<TKind, TData>(TKind Kind, TData Data);
 
-internal sealed record MediaCancelPayload2<TKind, TInviteId, TMode, TReason, TMessage>(
+internal sealed record MediaCancelPayload<TKind, TInviteId, TMode, TReason, TMessage>(
     TKind Kind,
     TInviteId InviteId,
     TMode Mode,

@@ -31,7 +31,7 @@ public class ChatPayloadTests
         Assert.Equal("media-audio", MochaConversationPayload.TryGetString(audio, "kind"));
         Assert.Equal("AAEC", MochaConversationPayload.TryGetString(audio, "data"));
 
-        var cancel = Parse(new MediaCancelPayload2<string, string, string, string, string?>("media-cancel", "id", "video", "dropped", null));
+        var cancel = Parse(new MediaCancelPayload<string, string, string, string, string?>("media-cancel", "id", "video", "dropped", null));
         Assert.Equal("dropped", MochaConversationPayload.TryGetString(cancel, "reason"));
         Assert.Equal(JsonValueKind.Null, cancel.GetProperty("message").ValueKind);
 
