@@ -95,7 +95,7 @@ internal sealed class MochaConversationSpeakerPlayer : IDisposable
             _queued.RemoveAll(entry =>
             {
                 // Bit 0x1 of dwFlags is WHDR_DONE, set by the driver once the buffer has played.
-                if ((Marshal.PtrToStructure<NativeMethods.WAVEHDR>(entry.Header).dwFlags & 0x00000001) == 0)
+                if ((Marshal.PtrToStructure<NativeMethods.WAVEHDR>(entry.Header).dwFlags & NativeMethods.WHDR_DONE) == 0)
                 {
                     return false;
                 }

@@ -299,7 +299,7 @@ internal static class MochaLegacyMediaDevices
         var names = new List<string>();
         try
         {
-            var enumerator = (ICreateDevEnum)(object)new CreateDevEnum();
+            var enumerator = (ICreateDevEnum)new CreateDevEnum();
             var videoCategory = NativeMethods.CLSID_VideoInputDeviceCategory;
             var hr = enumerator.CreateClassEnumerator(ref videoCategory, out var monikerEnum, 0);
             if (hr != 0 || monikerEnum == null)

@@ -114,7 +114,7 @@ internal sealed class MochaSpeakerTestPlayer : IDisposable
             // Bit 0x1 of dwFlags is the done flag the driver sets on the header in unmanaged
             // memory once the whole buffer has played, so the header is re-read from the pointer
             // on each poll.
-            return (header.dwFlags & 0x00000001) != 0;
+            return (header.dwFlags & NativeMethods.WHDR_DONE) != 0;
         }
     }
 
