@@ -333,12 +333,12 @@ public partial class EmoticonPacksWindow : Window
             }
 
             var packageUri = ResolveOfficialPackageUri(entry.OfficialPackageUrl);
-            var packageBytes = await _passportHttpClient.GetBytesAsync(
+            var packageResponse = await _passportHttpClient.GetBytesAsync(
                 packageUri,
                 CancellationToken.None).ConfigureAwait(true);
-            if (packageBytes.StatusCode != 200)
+            if (packageResponse.StatusCode != 200)
             {
-                throw new InvalidOperationException($"Mocha Passport returned HTTP {packageBytes.StatusCode} for {entry.Name}.");
+                throw new InvalidOperationException($"Mocha Passport returned HTTP {packageResponse.StatusCode} for {entry.Name}.");
             }
 
             var tempRoot = Path.GetTempPath();
@@ -349,7 +349,7 @@ public partial class EmoticonPacksWindow : Window
             // ignored so they cannot hide the install result or its exception.
             try
             {
-                await File.WriteAllBytesAsync(tempPackagePath, packageBytes.BodyBytes).ConfigureAwait(true);
+                await File.WriteAllBytesAsync(tempPackagePath, packageResponse.BodyBytes).ConfigureAwait(true);
                 return MochaEmoticonCatalog.InstallPackFromSource(tempPackagePath);
             }
             finally

@@ -20,7 +20,7 @@ internal static class MochaToastService
         string bodyText,
         bool playSound,
         bool showWindow = true,
-        Action? changeAction = null,
+        Action? openAction = null,
         IReadOnlyList<MochaToastAction>? actions = null,
         TimeSpan? autoCloseInterval = null)
     {
@@ -47,7 +47,7 @@ internal static class MochaToastService
                 bodyText,
                 GetToastIcon(kind),
                 MochaClientAssetCatalog.TryGetPassportSilhouetteImage(),
-                changeAction,
+                openAction,
                 actions,
                 autoCloseInterval);
             window.Loaded += ToastWindowChanged;

@@ -24,23 +24,23 @@ internal partial class MochaToastWindow : Window
     private static readonly TimeSpan DefaultAutoCloseInterval = TimeSpan.FromSeconds(7);
     private static readonly Duration AnimationDuration = new(TimeSpan.FromMilliseconds(250));
     private const double SlideInDistance = 24;
-    private readonly Action? _changeAction;
+    private readonly Action? _openAction;
     private readonly DispatcherTimer _autoCloseTimer;
 
     public MochaToastWindow(
         string bodyText,
         ImageSource? icon,
         ImageSource? sideImage,
-        Action? changeAction,
+        Action? openAction,
         IReadOnlyList<MochaToastAction>? actions,
         TimeSpan? autoCloseInterval)
     {
         InitializeComponent();
-        _changeAction = changeAction;
+        _openAction = openAction;
         BodyText.Text = bodyText;
         ToastIconImage.Source = icon;
         ToastSideImage.Source = sideImage;
-        if (changeAction is not null)
+        if (openAction is not null)
         {
             BodyArea.Cursor = Cursors.Hand;
         }
@@ -120,6 +120,6 @@ internal partial class MochaToastWindow : Window
     private void BodyArea_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
         BeginClose();
-        _changeAction?.Invoke();
+        _openAction?.Invoke();
     }
 }
