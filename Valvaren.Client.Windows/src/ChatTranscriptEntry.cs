@@ -8,8 +8,8 @@ using System.Runtime.CompilerServices;
 namespace Valvaren.Client.Windows
 {
     /// <summary>
-    /// Row shown in the dockable <see cref="ChatPanelViewer"/>. <see cref="FontSize"/> is what WPF should draw
-    /// with after applying the viewer <strong>text-size slider</strong> (raise/lower) to <see cref="BaseFontSize"/> — see <see cref="ApplyTextSizeScale"/>.
+    /// Row shown in the transcript of <see cref="ChatWindow"/>. <see cref="FontSize"/> is what WPF should draw
+    /// with after applying the window's <strong>Text Size</strong> menu (raise/lower) to <see cref="BaseFontSize"/> — see <see cref="ApplyTextSizeScale"/>.
     /// </summary>
     public sealed class ChatTranscriptEntry : INotifyPropertyChanged
     {
